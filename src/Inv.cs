@@ -122,7 +122,7 @@ namespace PelmeVio
             // 2001230012345 gives item "00123" and raw 1234, that is 12.34 as a price or 1.234 kg.
             if (c.Length != 13 || c[0] != '2' || !c.All(ch => ch >= '0' && ch <= '9')) return false;
             itemCode = c.Substring(1, 5);
-            if (!int.TryParse(c.Substring(6, 5), out int raw)) return false;
+            if (!int.TryParse(c.Substring(7, 5), out int raw)) return false;
             value = App.Data.WeightBarcodeIsPrice ? raw / 100.0 : raw / 1000.0;
             return true;
         }
