@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json.Serialization;
 
 namespace PelmeVio;
@@ -25,6 +26,7 @@ public class AppData
     // ── сессия и сервер ──
     public string? ServerUrl { get; set; }
     public string? Token { get; set; }
+    public string? LastLogin { get; set; }
     public string? ShopName { get; set; }
     public KioskMenu? Menu { get; set; }
     public bool? Configured { get; set; }

@@ -11,7 +11,7 @@ namespace PelmeVio
         /// Runs one poll cycle. It refreshes the incoming order list, the order and message button
         /// captions, the alarm and blink state, and the online indicator.
         /// </summary>
-        async Task PollIncomingOrders()
+        async Task PollOrders()
         {
             // Re-entrancy guard. If a timer tick lands while a request is still awaiting, that
             // tick is dropped rather than run as a second overlapping poll.

@@ -22,6 +22,12 @@ public static class Theme
     public static Brush Ink { get; private set; } = Brushes.White;
     public static Brush Dim { get; private set; } = Brushes.Gray;
     public static Brush OnAccent { get; private set; } = Brushes.White;
+    public static Brush Bg { get; private set; } = Brushes.Black;
+    public static Brush BgElev { get; private set; } = Brushes.DimGray;
+    public static Brush Ink2 { get; private set; } = Brushes.Gray;
+    public static Brush Ink3 { get; private set; } = Brushes.Gray;
+    public static Brush Accent { get; private set; } = Brushes.Orange;
+    public static Brush Border { get; private set; } = Brushes.Gray;
 
     public static bool Locked { get; private set; }
 
@@ -55,6 +61,8 @@ public static class Theme
         Ink = Frozen(p.Text);
         Dim = Frozen(p.Text2);
         OnAccent = Frozen(p.OnAcc);
+        Bg = Frozen(p.Dialog); BgElev = Frozen(p.Raised); Ink2 = Dim; Ink3 = Frozen(p.Text3);
+        Accent = Frozen(p.Acc); Border = Frozen(p.Line);
 
         var r = Application.Current?.Resources;
         // With no running WPF application (tests, startup before App exists) only the static
