@@ -119,6 +119,11 @@ public partial class MainWindow
     // ── вход, кассир, права ──
     private void BackToLogin()
     {
+        // Раскладка помнит перенесённые в рельс кнопки этого окна: вернуть их на место до нового окна.
+        var layout = PosLayout.Current;
+        PosLayout.Select("showcase");
+        PosLayout.Apply(this);
+        PosLayout.Select(layout);
         App.Data.Token = null;
         Api.Token = null;
         Storage.Save(App.Data);
@@ -240,6 +245,8 @@ public partial class MainWindow
 
     private void RenderCategories()
     {
+        // Наценки хранятся у кассы; категории меню с сервера приходят без них.
+        foreach (var c in _cats) c.MarkupPct = Pricing.MarkupOf(c.Id);
         foreach (var panel in new Panel[] { CatList, CatStrip, ShopCatList })
         {
             panel.Children.Clear();
@@ -372,6 +379,7 @@ public partial class MainWindow
         _hbTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         _hbTimer.Tick += async (_, _) => await Heartbeat();
         _hbTimer.Start();
+        _flushTimer.Tick += async (_, _) => await FlushStockOutboxAsync();
         await Heartbeat();
         var v = await Api.GetPosVersionAsync();
         if (v is { Ok: true, Data.Version: { } ver } && Version.TryParse(ver, out var server)

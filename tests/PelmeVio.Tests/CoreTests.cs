@@ -318,3 +318,37 @@ public class RulesTests : TestEnv
         Assert.Equal(1, FfdTag.Subject(false));
     }
 }
+
+public class ImportMatchTests : TestEnv
+{
+    [Fact]
+    public void Rows_MatchByBarcodeArticleName_AndPostTicked()
+    {
+        var goods = new List<Product>
+        {
+            new() { Id = 1, Name = "Пельмени", Barcode = "4601" },
+            new() { Id = 2, Name = "Вареники", Article = "V-2" },
+            new() { Id = 3, Name = "Сметана" },
+        };
+        App.Data.Menu = new KioskMenu { Products = goods };
+        Inv.BindBarcode("4699", 3);
+        var rows = new[]
+        {
+            new ImportLine { Name = "что угодно", Barcode = "4601", Article = "V-2", Qty = 2, Price = 100 },
+            new ImportLine { Name = "Вареники (кор.)", Article = " v-2 ", Qty = 5, Price = 50 },
+            new ImportLine { Name = " сметана ", Qty = 1, Price = 30 },
+            new ImportLine { Name = "Соус", Barcode = "4699", Qty = 0, Price = 10 },
+            new ImportLine { Name = "Неизвестный", Qty = 4, Price = 1 },
+        }.Select(l => ImportMatch.Match(l, goods)).ToList();
+        Assert.Equal(new int?[] { 1, 2, 3, 3, null }, rows.Select(r => r.P?.Id));
+        Assert.Equal(new[] { "по штрихкоду", "по артикулу", "по названию", "по штрихкоду", "не найден" }, rows.Select(r => r.StatusText));
+        Assert.Equal(new[] { true, true, true, false, false }, rows.Select(r => r.Include));
+
+        rows[2].Include = false;
+        var doc = ImportMatch.ToReceipt(rows, 1, "накладная");
+        Assert.Equal(new[] { 1, 2 }, doc.Lines.Select(l => l.ProductId));
+        Assert.Equal(("in", 1), (doc.Type, doc.WhTo));
+        Assert.Equal(50, App.Data.ProductCost[2]);
+        Assert.False(App.Data.ProductCost.ContainsKey(3));
+    }
+}
