@@ -261,6 +261,11 @@ public partial class MainWindow
         double sub = Math.Round(_cart.Sum(l => l.LineSum), 2);
         bool promo = _promoPreview != null && _promoSig == PromoSignature();
         double total = Math.Max(0, Math.Round(sub - (promo ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0), 2));
+        // Скидка акций раскладывается по позициям пропорционально; итог чека — сумма позиций, как её считает ККТ.
+        double k = sub > 0 ? total / sub : 1;
+        var prices = _cart.Select(l => Math.Round(l.UnitPrice * k, 2)).ToList();
+        var items = _cart.Select((l, i) => new FiscalPosition(l.Name + (l.HasMods ? " (" + l.ModsLabel + ")" : ""), prices[i], l.Qty, l.Unit, l.IsService, l.MarkingCode)).ToList();
+        if (k != 1) total = Math.Round(items.Sum(i => i.Price * i.Qty), 2);
         if (!App.Data.SellInNegative)
         {
             var shortOf = _cart.Where(l => !l.IsService).GroupBy(l => l.ProductId)
@@ -288,10 +293,6 @@ public partial class MainWindow
         _paying = true;
         try
         {
-            // Скидка акций раскладывается по позициям пропорционально, чтобы позиции чека сложились в итог.
-            double k = sub > 0 ? total / sub : 1;
-            var prices = _cart.Select(l => Math.Round(l.UnitPrice * k, 2)).ToList();
-            var items = _cart.Select((l, i) => new FiscalPosition(l.Name + (l.HasMods ? " (" + l.ModsLabel + ")" : ""), prices[i], l.Qty, l.Unit, l.IsService, l.MarkingCode)).ToList();
             var fiscal = _fiscal ?? new StubFiscal();
             fiscal.BuyerContact = _customerEmail ?? _customerPhone;
             PosPromo.ReceiptNote = promo && _promoPreview!.Applied.Count > 0 ? "Акции: " + string.Join(", ", _promoPreview.Applied.Select(a => a.Name)) : null;
