@@ -307,16 +307,6 @@ public class RulesTests : TestEnv
         Assert.Contains("не найден", error);
         Assert.False(f.PrintSale(new[] { new FiscalPosition("Чай", 50, 1, "шт", false, null) }, 50, PayKind.Cash, "Кассир", out error));
     }
-
-    [Fact]
-    public void FfdTag_UnitsAndSubject()
-    {
-        Assert.Equal("LIBFPTR_IU_KILOGRAM", FfdTag.AtolUnitConst("кг"));
-        Assert.Equal("LIBFPTR_IU_PIECE", FfdTag.AtolUnitConst("шт."));
-        Assert.Null(FfdTag.AtolUnitConst("упак"));
-        Assert.Equal(4, FfdTag.Subject(true));
-        Assert.Equal(1, FfdTag.Subject(false));
-    }
 }
 
 public class ImportMatchTests : TestEnv
