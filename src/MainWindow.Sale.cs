@@ -173,7 +173,7 @@ public partial class MainWindow
         code = code.Trim();
         if (_cart.Any(l => l.MarkingCode == code)) { MessageBox.Show("Этот код уже в чеке.", "Маркировка"); return null; }
         var r = await TrueMark.CheckAsync(code);
-        if (r.Verdict == MarkVerdict.Allowed && _fiscal != null && _fiscal.ValidateMark(code, out var valid, out var ferr) && !valid)
+        if (r.Verdict == MarkVerdict.Allowed && Fiscal.ValidateMark(code, out var valid, out var ferr) && !valid)
             r = MarkCheckResult.No(ferr ?? "ФН не подтвердил код", "ККТ");
         if (r.Verdict == MarkVerdict.Denied)
         {
@@ -293,7 +293,7 @@ public partial class MainWindow
         _paying = true;
         try
         {
-            var fiscal = _fiscal ?? new StubFiscal();
+            var fiscal = Fiscal;
             fiscal.BuyerContact = _customerEmail ?? _customerPhone;
             PosPromo.ReceiptNote = promo && _promoPreview!.Applied.Count > 0 ? "Акции: " + string.Join(", ", _promoPreview.Applied.Select(a => a.Name)) : null;
             string? err;
