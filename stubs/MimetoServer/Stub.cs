@@ -147,7 +147,7 @@ public class Stub
         st.MapPost("/returns", (ReturnBody b) => Return(b));
         st.MapGet("/kiosk/warehouse/stock", () =>
         {
-            lock (_gate) return Ok(_stock.GroupBy(k => k.Key.pid).Select(g => new { product_id = g.Key, qty = Math.Round(g.Sum(x => x.Value), 3) }).ToList());
+            lock (_gate) return Ok(_stock.Where(k => k.Key.wh == 1).Select(k => new { product_id = k.Key.pid, qty = Math.Round(k.Value, 3) }).ToList());
         });
         st.MapPost("/kiosk/warehouse/document", (DocBody b) => Document(b));
         st.MapGet("/kiosk/customer/{phone}", (string phone) => Customer(Data.Customers.FirstOrDefault(x => Digits(x.Phone) == Digits(phone))));
@@ -316,7 +316,7 @@ public class Stub
             if (Short(lines) is { } shortOf) return Fail(409, "Недостаточно остатка: " + shortOf);
             var t = Totals(lines.Select(l => (l.ProductId, l.Qty, l.Price)), b.PromoCode, b.Phone, b.ClientCode, 0, ParsePrice(b.DeliveryPrice));
             if (t.Error != null) return Fail(422, t.Error);
-            return Ok(Place(shop, "kiosk", b.DeliveryType, b.PaymentType, lines, t, b.Phone, null, b.IdempotencyKey, paid: true));
+            return Ok(Place(shop, b.Source ?? "kiosk", b.DeliveryType, b.PaymentType, lines, t, b.Phone, null, b.IdempotencyKey, paid: true));
         }
     }
 
@@ -394,8 +394,9 @@ public class Stub
                 o.Comment = ((o.Comment ?? "") + " Отмена: " + Str(b, "reason")).Trim();
                 break;
             case "pay":
-                if (o.PaymentStatus == "paid") return Fail(409, "Заказ уже оплачен");
                 var p = b?.Deserialize<PayBody>(Json) ?? new PayBody();
+                if (o.PaymentStatus == "paid")
+                    return p.PaymentMethod == o.PaymentType ? Ok(new { o.Id, o.Status, o.PaymentStatus }) : Fail(409, "Заказ уже оплачен");
                 if (p.PaidCash + p.PaidCard < o.Total - 0.005) return Fail(422, $"Сумма оплаты меньше суммы заказа ({o.Total:0.00})");
                 o.PaymentStatus = "paid"; o.PaymentType = p.PaymentMethod; break;
             case "courier-cash":
@@ -599,7 +600,7 @@ public class Stub
 
     void MapReservations(RouteGroupBuilder st)
     {
-        st.MapGet("/reservations", () => { lock (_gate) return Ok(Data.Reservations.OrderBy(r => r.ReservedAt).ToList()); });
+        st.MapGet("/reservations", () => { lock (_gate) return Ok(Data.Reservations.Where(r => r.Status is "booked" or "seated").OrderBy(r => r.ReservedAt).ToList()); });
         st.MapPost("/reservations", (Reservation b) =>
         {
             if (string.IsNullOrWhiteSpace(b.GuestName)) return Fail(422, "Укажите имя гостя");

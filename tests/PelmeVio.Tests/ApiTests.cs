@@ -123,6 +123,7 @@ public class CatalogueAndOrderTests : ServerEnv
         var under = await Api.CafePayAsync(id, "cash", 100);
         Assert.False(under.Ok);
         Assert.True((await Api.CafePayAsync(id, "card", 0, 290)).Ok);
+        Assert.True((await Api.CafePayAsync(id, "card", 0, 290)).Ok);
         Assert.True((await Api.CafeIssueAsync(id)).Ok);
         Assert.Equal(409, (await Api.CafeCancelAsync(id, "поздно")).HttpStatus);
 
@@ -159,7 +160,7 @@ public class CatalogueAndOrderTests : ServerEnv
         Assert.Equal(a.Number, (await Api.PostStationDocAsync(doc)).Data!.Number);
         await Api.PostStationDocAsync(new StationDocReq { Type = "transfer", IdempotencyKey = "doc-2", WarehouseId = 1, WarehouseToId = 2, Lines = { new StationDocLine { ProductId = 301, Qty = 10 } } });
         await Api.PostStationDocAsync(new StationDocReq { Type = "out", IdempotencyKey = "doc-3", Lines = { new StationDocLine { ProductId = 301, Qty = 1 } } });
-        Assert.Equal(104, (await Api.GetStationStockAsync()).Data!.Single(s => s.ProductId == 301).Qty);
+        Assert.Equal(94, (await Api.GetStationStockAsync()).Data!.Single(s => s.ProductId == 301).Qty);
         Assert.False((await Api.PostStationDocAsync(new StationDocReq { Type = "move", IdempotencyKey = "doc-4" })).Ok);
     }
 }
@@ -181,6 +182,14 @@ public class IncomingOrderTests : ServerEnv
         Assert.False(next.NotModified);
         Assert.Equal("accepted", next.Data!.Single(o => o.Id == 5002).Status);
         Assert.Equal(409, (await Api.AcceptOrderAsync("api/v1/station/orders", 5002)).HttpStatus);
+    }
+
+    [Fact]
+    public async Task DeskSale_IsNotAnIncomingOrder()
+    {
+        var sale = await Api.CreateOrderAsync(new OrderReq { IdempotencyKey = "pos-1", Source = "pos", PaidCash = 350, Items = { new OrderItemReq { Id = 101 } } });
+        Assert.True(sale.Ok, sale.Error);
+        Assert.DoesNotContain((await Api.GetIncomingOrdersAsync("api/v1/station/orders")).Data!, o => o.Id == sale.Data!.OrderId);
     }
 
     [Fact]
@@ -256,6 +265,7 @@ public class ServiceCallTests : ServerEnv
         Assert.True((await Api.ReservationStatusAsync(mine.Id, "seated")).Ok);
         Assert.True((await Api.ReservationStatusAsync(mine.Id, "cancelled")).Ok);
         Assert.Equal(409, (await Api.ReservationStatusAsync(mine.Id, "seated")).HttpStatus);
+        Assert.DoesNotContain((await Api.ReservationsAsync()).Data!, r => r.Id == mine.Id);
     }
 
     [Fact]

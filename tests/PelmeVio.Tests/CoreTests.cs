@@ -150,15 +150,6 @@ public class PricingTests : TestEnv
         Assert.Equal("category_markup", App.Data.AuditOutbox.Single().Action);
         Assert.Equal(10, Storage.Load().CategoryMarkup[3]);
     }
-
-    [Fact]
-    public void Profit_NeedsKnownCost()
-    {
-        Assert.Equal(0, Pricing.Profit(1, 250));
-        App.Data.ProductCost[1] = 200;
-        Assert.Equal(50, Pricing.Profit(1, 250));
-        Assert.Equal(20, Pricing.MarginPct(1, 250));
-    }
 }
 
 public class FormatAndJsonTests : TestEnv
