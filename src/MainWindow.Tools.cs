@@ -71,9 +71,9 @@ public partial class MainWindow
         var d = App.Data;
         if (string.IsNullOrEmpty(d.LabelPrinter) || d.LabelPrinter == "none" || string.IsNullOrWhiteSpace(d.LabelPrinterName))
         { MessageBox.Show("Принтер этикеток не настроен (Настройки → Оборудование).", "Ценник"); return; }
-        string name = (p.Name ?? "").Replace("\"", "'"), price = Fmt.Money(Pricing.Eff(p)).Replace('\u00A0', ' ');
+        string name = (p.Name ?? "").Replace("\"", "'"), price = Fmt.Money(Pricing.Eff(p)).Replace('\u00A0', ' ').Replace('\u202F', ' ').Replace("₽", "руб.");
         string text = d.LabelPrinter == "tspl"
-            ? "SIZE 58 mm,40 mm\r\nGAP 2 mm,0\r\nCLS\r\nTEXT 20,20,\"3\",0,1,1,\"" + name + "\"\r\nTEXT 20,120,\"4\",0,2,2,\"" + price + "\"\r\nPRINT 1\r\n"
+            ? "SIZE 58 mm,40 mm\r\nGAP 2 mm,0\r\nCODEPAGE 1251\r\nCLS\r\nTEXT 20,20,\"3\",0,1,1,\"" + name + "\"\r\nTEXT 20,120,\"4\",0,2,2,\"" + price + "\"\r\nPRINT 1\r\n"
             : name + "\r\n\r\n" + price + "\r\n" + BarcodeOf(p.Id) + "\r\n\r\n\r\n";
         if (!RawPrint.SendBytes(d.LabelPrinterName!, Cp1251.GetBytes(text), out var err)) MessageBox.Show("Ценник не напечатан: " + err, "Ценник");
     }

@@ -48,7 +48,7 @@ public partial class MainWindow
             ("Поступление", () => EditStockDoc(win, "in", Wh())), ("Списание", () => EditStockDoc(win, "out", Wh())),
             ("Перемещение", () => EditStockDoc(win, "move", Wh())), ("Инвентаризация", () => StockCount(win, Wh())),
             ("Приход по накладной", () => ImportInvoice(win, Wh())), ("Привязать штрихкод", () => BindBarcodeDialog(win)),
-            ("Остатки с сервера", async () => { if (await PullServerStockAsync(Wh())) MessageBox.Show(win, "Остатки «" + Inv.WhName(Wh()) + "» загружены с сервера.", "Склад"); else MessageBox.Show(win, "Сервер недоступен.", "Склад"); }),
+            ("Остатки с сервера", async () => { if (await PullServerStockAsync(Inv.FirstWhId)) MessageBox.Show(win, "Остатки «" + Inv.WhName(Inv.FirstWhId) + "» загружены с сервера.", "Склад"); else MessageBox.Show(win, "Сервер недоступен.", "Склад"); }),
             ("Закрыть", () => win.Close()),
         })
         {
@@ -135,7 +135,7 @@ public partial class MainWindow
         var grid = new DataGrid { AutoGenerateColumns = false, ItemsSource = rows, CanUserAddRows = false, HeadersVisibility = DataGridHeadersVisibility.Column };
         foreach (var (h, p, ro) in new[] { ("Товар", "Name", true), ("Артикул", "Article", true), ("Учёт", "BookText", true), ("Факт", "Fact", false), ("Разница", "DiffText", true), ("Сумма", "DiffSumText", true), ("", "StatusText", true) })
             grid.Columns.Add(new DataGridTextColumn { Header = h, IsReadOnly = ro, Width = p == "Name" ? new DataGridLength(1, DataGridLengthUnitType.Star) : DataGridLength.Auto,
-                Binding = new Binding(p) { TargetNullValue = "", UpdateSourceTrigger = UpdateSourceTrigger.LostFocus } });
+                Binding = new Binding(p) { TargetNullValue = "", UpdateSourceTrigger = UpdateSourceTrigger.LostFocus, Converter = p == "Fact" ? new NumberTextConverter() : null } });
         var scan = new TextBox { FontSize = 15, Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 0, 0, 10), ToolTip = "Штрихкод — каждый скан добавляет 1" };
         var info = new TextBlock { Margin = new Thickness(0, 8, 0, 0) };
         void Info() => info.Text = "Посчитано: " + rows.Count(r => r.Counted) + " из " + rows.Count + "   ·   расхождение: " + Fmt.Money(rows.Where(r => r.Counted).Sum(r => r.DiffSum));
@@ -197,7 +197,7 @@ public partial class MainWindow
         var remap = InvBtn("Выбрать товар для строки", false);
         remap.Click += (_, _) =>
         {
-            int i = grid.SelectedIndex;
+            int i = grid.SelectedItem is ImportRow sel ? rows.IndexOf(sel) : -1;
             if (i < 0) return;
             var p = PickProduct(win, "Товар для «" + lines[i].Name + "»");
             if (p == null) return;

@@ -228,11 +228,11 @@ public partial class MainWindow
                     // A cost of zero or less counts as unknown, so such lines add revenue but no
                     // cost.
                     bool has = c > 0;
-                    double r = l.Qty * l.Price, cs = has ? l.Qty * c : 0;
+                    double r = NetQty(l) * l.Price, cs = has ? NetQty(l) * c : 0;
                     rev += r; cost += cs;
                     if (!has) anyUnpriced = true;
                     if (!sold.TryGetValue(l.ProductId, out var a)) a = new double[] { 0, 0, 0, 1 };
-                    a[0] += l.Qty; a[1] += r; a[2] += cs; if (!has) a[3] = 0;
+                    a[0] += NetQty(l); a[1] += r; a[2] += cs; if (!has) a[3] = 0;
                     sold[l.ProductId] = a; names[l.ProductId] = l.Name;
                 }
         double profit = rev - cost;
