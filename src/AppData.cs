@@ -36,7 +36,7 @@ public class AppData
 
     // ── режим и вид ──
     public string? PosMode { get; set; }
-    public string? PosLayout { get; set; }
+    public string? PosLayout { get; set; } = "rail";
     public string? UiTheme { get; set; }
     public string? UiDensity { get; set; }
     public bool TouchMode { get; set; }

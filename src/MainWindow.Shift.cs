@@ -111,8 +111,8 @@ public partial class MainWindow
                 ok = Fiscal.OpenDrawer(out err);
                 break;
             case "printer":
-                if (string.IsNullOrWhiteSpace(d.PrinterName)) { err = "не выбран чековый принтер"; ok = false; }
-                else ok = RawPrint.SendBytes(d.PrinterName, DrawerBytes(d.CashDrawerCmd), out err);
+                try { ok = RawPrint.SendBytes(string.IsNullOrWhiteSpace(d.PrinterName) ? System.Printing.LocalPrintServer.GetDefaultPrintQueue().FullName : d.PrinterName, DrawerBytes(d.CashDrawerCmd), out err); }
+                catch (Exception ex) { ok = false; err = ex.Message; }
                 break;
             case "com":
                 try

@@ -259,7 +259,7 @@ public partial class MainWindow : Window
     private void Tables_Click(object sender, RoutedEventArgs e)
     {
         // The tables screen only opens when halls are enabled in settings.
-        if (!App.Data.HallsEnabled) { MessageBox.Show("Включите «Залы и столы» в настройках (раздел «Кафе»)."); return; }
+        if (!App.Data.HallsEnabled) { MessageBox.Show("Включите «Залы и столы» в настройках (раздел «Касса»)."); return; }
         EnsureDefaultHalls();
         OpenTablesScreen();
     }
@@ -379,6 +379,10 @@ public partial class MainWindow : Window
             add.Background = Hex("#1e222b"); add.Foreground = Theme.Ink; add.BorderBrush = Hex("#2a2f3a"); add.BorderThickness = new Thickness(1); add.FontSize = 13;
             add.Click += (s, e) => { var h = new Hall { Name = "Зал " + (App.Data.Halls.Count + 1), Tables = new List<TableDef>() }; App.Data.Halls.Add(h); Storage.Save(App.Data); sel = App.Data.Halls.Count - 1; draw(); };
             hallBar.Children.Add(add);
+            var tog = new Button { Content = edit ? "✓ Готово" : "✎ Изменить", Margin = new Thickness(0, 0, 6, 0), Padding = new Thickness(12, 7, 12, 7), FontSize = 13, BorderThickness = new Thickness(0) };
+            tog.Background = edit ? Hex("#34a8ff") : Hex("#1e222b"); tog.Foreground = edit ? Hex("#101319") : Theme.Ink;
+            tog.Click += (s, e) => { edit = !edit; draw(); };
+            hallBar.Children.Add(tog);
             if (edit && App.Data.Halls.Count > 1 && sel >= 0)
             {
                 var ren = new Button { Content = "✎", Padding = new Thickness(10, 7, 10, 7) };
@@ -424,10 +428,8 @@ public partial class MainWindow : Window
                     {
                         var od = new Button { Content = "×", Width = 110, Height = 24, FontSize = 12 };
                         od.Background = Hex("#262b36"); od.Foreground = Hex("#FF6B81"); od.BorderThickness = new Thickness(0);
-                        // Removing the active table discards its cart without parking it. Removing
-                        // a parked one deletes its check. The state is saved only when something
-                        // was removed.
-                        od.Click += (s, e) => { bool removed = false; if (_activeTable == label) { _cart.Clear(); _editingIncomingId = null; _activeTable = null; removed = true; } else removed = _held.RemoveAll(h => h.Label == label) > 0; if (removed) { App.Data.Held = _held; Storage.Save(App.Data); UpdateTotal(); draw(); } };
+                        // Removes the table; an open check on it (active or parked) goes with it after a question.
+                        od.Click += (s, e) => { if (TableOccupied(label) && MessageBox.Show("На столе открыт счёт. Удалить стол вместе со счётом?", "Залы", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; if (_activeTable == label) { _cart.Clear(); _editingIncomingId = null; _activeTable = null; } _held.RemoveAll(h => h.Label == label); hall.Tables.Remove(t); App.Data.Held = _held; Storage.Save(App.Data); UpdateTotal(); draw(); };
                         card.Children.Add(od);
                     }
                     grid.Children.Add(card);
@@ -448,8 +450,8 @@ public partial class MainWindow : Window
                 }
             }
 
-            // The count includes all parked checks plus the active table.
-            int taken = _held.Count + (_activeTable == null ? 0 : 1);
+            // The count includes all parked checks plus the active table when it is not parked yet.
+            int taken = _held.Count + (_activeTable == null || _held.Any(h => h.Label == _activeTable) ? 0 : 1);
             activeInfo.Text = _activeTable != null ? ("Активный: " + _activeTable + "    Занятых столов: " + taken) : ("Занятых столов: " + taken);
 
             bottomBtns.Children.Clear();
@@ -458,8 +460,12 @@ public partial class MainWindow : Window
             if (_activeTable != null)
             {
                 left.Content = "✕ Закрыть активный без чека"; left.FontSize = 13;
-                // Drops the active table's lines without parking them, so the table becomes free.
-                left.Click += (s, ev) => { _cart.Clear(); _editingIncomingId = null; _activeTable = null; UpdateTotal(); win.DialogResult = true; };
+                // Drops the active table's lines and its parked copy, so the table becomes free.
+                left.Click += (s, ev) => { _held.RemoveAll(h => h.Label == _activeTable); App.Data.Held = _held; Storage.Save(App.Data); _cart.Clear(); _editingIncomingId = null; _activeTable = null; UpdateTotal(); win.DialogResult = true; };
+                var park = new Button { Content = "Сохранить стол", Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 6, 0), FontSize = 13, BorderThickness = new Thickness(1) };
+                park.Background = Hex("#1e222b"); park.Foreground = Hex("#cfd6e4"); park.BorderBrush = Hex("#2a2f3a");
+                park.Click += (s, ev) => { SaveActiveTable(); win.DialogResult = true; };
+                bottomBtns.Children.Add(park);
             }
             else { left.Content = "← На кассу"; left.FontSize = 14; left.Click += (s, ev) => win.DialogResult = true; }
             bottomBtns.Children.Add(left);

@@ -102,7 +102,8 @@ public partial class MainWindow
         var win = new Window
         {
             Title = "Требуется согласование", Width = 460, Height = 300,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = owner, ResizeMode = ResizeMode.NoResize
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = owner, ResizeMode = ResizeMode.NoResize,
+            Background = Theme.Bg, Foreground = Theme.Ink
         };
         var status = new TextBlock { Text = "Отправляем запрос на сервер", Foreground = Theme.Ink2, Margin = new Thickness(0, 6, 0, 12), TextWrapping = TextWrapping.Wrap };
         var sendBtn = new Button { Content = "Отправить запрос", Padding = new Thickness(16, 8, 16, 8), Background = Theme.Accent, Foreground = Theme.OnAccent, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand, MinWidth = 120 };
