@@ -10,7 +10,7 @@ namespace PelmeVio;
 public partial class MainWindow
 {
     private const int MaxServerTries = 3;
-    /// <summary>Сколько карточек показывается за раз.</summary>
+    /// <summary>Сколько строк показывает выбор товара.</summary>
     private const int RenderLimit = 300;
 
     private string? _activeTable;
@@ -119,6 +119,9 @@ public partial class MainWindow
     // ── вход, кассир, права ──
     private void BackToLogin()
     {
+        // Как при закрытии окна: активный стол паркуется, неоформленный чек — только с согласия.
+        if (_activeTable != null && _cart.Count > 0) SaveActiveTable();
+        if (_cart.Count > 0 && MessageBox.Show("Чек не оформлен. Выйти и потерять текущий чек?", "Выход", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         // Раскладка помнит перенесённые в рельс кнопки этого окна: вернуть их на место до нового окна.
         var layout = PosLayout.Current;
         PosLayout.Select("showcase");
@@ -147,10 +150,10 @@ public partial class MainWindow
             ShowSettings();
     }
 
-    /// <summary>Текущий кассир по имени; если его нет в списке сотрудников — первый из списка.</summary>
+    /// <summary>Текущий кассир по имени; если его нет в списке сотрудников — не выбран.</summary>
     private void ResolveCurrentCashier()
     {
-        _current = App.Data.Cashiers.FirstOrDefault(c => c.Name == _cashier) ?? App.Data.Cashiers.FirstOrDefault();
+        _current = App.Data.Cashiers.FirstOrDefault(c => c.Name == _cashier);
         if (_current != null) _cashier = _current.Name;
         BtnSwitchUser.Content = "👤 " + _cashier;
     }
@@ -173,9 +176,18 @@ public partial class MainWindow
     /// Право текущего кассира; администратору можно всё. Без права операцию разрешает PIN сотрудника,
     /// у которого оно есть, или PIN управляющего. Пока сотрудников нет, ограничений нет.
     /// </summary>
+    /// <summary>Есть сотрудники, а кассир не выбран — спросить, кто за кассой (номер и PIN).</summary>
+    private bool EnsureCashier()
+    {
+        if (App.Data.Cashiers.Count == 0 || _current != null) return true;
+        SwitchUser_Click(this, new RoutedEventArgs());
+        return _current != null;
+    }
+
     private bool Require(string perm)
     {
-        if (App.Data.Cashiers.Count == 0 || _current == null) return true;
+        if (!EnsureCashier()) return false;
+        if (App.Data.Cashiers.Count == 0) return true;
         if (_current.Role == "admin" || PermOf(_current, perm)) return true;
         var pin = Dialogs.AskPin(this, "Нет прав", "У кассира «" + _cashier + "» нет права на эту операцию.\nPIN сотрудника с правом или управляющего:");
         if (string.IsNullOrEmpty(pin)) return false;
@@ -261,7 +273,7 @@ public partial class MainWindow
     private void RenderProducts()
     {
         var flt = new im { f = ActiveSearch.Text.Trim().ToLower() };
-        var items = _all.Where(p => _catId == null || p.CategoryId == _catId).Where(flt.bjt).Take(RenderLimit).ToList();
+        var items = _all.Where(p => _catId == null || p.CategoryId == _catId).Where(flt.bjt).ToList();
         var tpl = (DataTemplate)FindResource(App.Data.ProductView == "list" ? "RowTemplate" : "TileTemplate");
         foreach (var ic in new[] { ProductsList, ShopProducts })
         {
@@ -319,7 +331,10 @@ public partial class MainWindow
 
     private void OrderType_Click(object sender, RoutedEventArgs e)
     {
+        var was = _orderType;
         _orderType = (string)((Button)sender).Tag;
+        foreach (var l in _cart.Where(l => !l.IsService && l.GiftCardCode == null)) l.UnitPrice = Pricing.ForOrderType(l.UnitPrice, was, _orderType);
+        CartItems.Items.Refresh(); ShopReceipt.Items.Refresh();
         UpdateOrderTypeButtons();
         UpdateTotal();
     }

@@ -119,7 +119,7 @@ public partial class MainWindow
             _cart.Add(new CartLine
             {
                 Key = key, ProductId = p.Id, Name = p.Name ?? "", IsService = p.IsService, BasePrice = basePrice,
-                UnitPrice = Math.Round(basePrice + mods.Sum(m => m.Price ?? 0), 2), ModifierIds = mods.Select(m => m.Id).ToList(),
+                UnitPrice = Pricing.ForOrderType(Math.Round(basePrice + mods.Sum(m => m.Price ?? 0), 2), null, p.IsService ? null : _orderType), ModifierIds = mods.Select(m => m.Id).ToList(),
                 ModsLabel = string.Join(" · ", mods.Select(m => m.Name)), MarkingCode = mark, Unit = p.Unit,
                 QtyFractional = p.QtyFractional == true || IsWeighed(p), QtyStep = p.QtyStep ?? 0, QtyPresets = p.QtyPresets, Qty = qty.Value,
             });
@@ -258,6 +258,7 @@ public partial class MainWindow
     {
         if (_cart.Count == 0 || _paying) return;
         if (!_shift.Open) { MessageBox.Show("Смена не открыта. Откройте смену: меню «Смена».", "Оплата"); return; }
+        if (!EnsureCashier()) return;
         double sub = Math.Round(_cart.Sum(l => l.LineSum), 2);
         bool promo = _promoPreview != null && _promoSig == PromoSignature();
         double total = Math.Max(0, Math.Round(sub - (promo ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0), 2));
@@ -272,14 +273,16 @@ public partial class MainWindow
                 .Where(g => g.Sum(l => l.Qty) > Inv.Get(Inv.FirstWhId, g.Key) + 1e-9).Select(g => g.First().Name + " (остаток " + Inv.Get(Inv.FirstWhId, g.Key).ToString("0.###") + ")").ToList();
             if (shortOf.Count > 0) { MessageBox.Show("Недостаточно остатка:\n" + string.Join("\n", shortOf), "Оплата"); return; }
         }
-        double cash = 0, card = 0;
+        double cash = 0, card = 0, roundDiff = 0;
         if (method == "cash")
         {
-            var given = Dialogs.AskNumber(this, "Наличные", "К оплате " + Fmt.Money(total) + ".\nПолучено от покупателя:", total);
+            double due = Pricing.CashDue(total);
+            var given = Dialogs.AskNumber(this, "Наличные", "К оплате " + Fmt.Money(due) + ".\nПолучено от покупателя:", due);
             if (given == null) return;
-            if (given.Value + 0.005 < total) { MessageBox.Show("Получено меньше суммы чека.", "Оплата"); return; }
+            if (given.Value + 0.005 < due) { MessageBox.Show("Получено меньше суммы чека.", "Оплата"); return; }
             cash = total;
-            if (given.Value > total) PosToast.Show(this, "Сдача", null, Fmt.Money(given.Value - total), 8);
+            roundDiff = Math.Round(due - total, 2);
+            if (given.Value > due) PosToast.Show(this, "Сдача", null, Fmt.Money(given.Value - due), 8);
         }
         else if (method == "card") card = total;
         else
@@ -314,11 +317,12 @@ public partial class MainWindow
                 }).ToList(),
             };
             _shift.Orders.Add(order);
+            _shift.CashRoundingDiff = Math.Round(_shift.CashRoundingDiff + roundDiff, 2);
             PersistShift();
             foreach (var l in _cart.Where(l => !l.IsService)) Inv.Add(Inv.FirstWhId, l.ProductId, -l.Qty);
 
             if (_editingIncomingId is long incoming)
-                await SendOrQueueCafePay(incoming, method, cash, card);
+                _ = SendOrQueueCafePay(incoming, method, cash, card);
             else if (Pricing.ShopMode)
             {
                 App.Data.Outbox.Add(new PendingOrder

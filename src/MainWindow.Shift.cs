@@ -29,9 +29,10 @@ public partial class MainWindow
     {
         double cash = s.Orders.Sum(o => o.CashPart), card = s.Orders.Sum(o => o.CardPart);
         double refCash = s.Orders.Sum(o => o.RefundCash) + s.RefundCashOther, refCard = s.Orders.Sum(o => o.RefundCard) + s.RefundCardOther;
-        double inDrawer = s.OpeningCash + cash - refCash + s.CashInTotal - s.CashOutTotal;
+        double inDrawer = s.OpeningCash + cash - refCash + s.CashInTotal - s.CashOutTotal + s.CashRoundingDiff;
         return "Чеков: " + s.Orders.Count + "\nНаличные: " + Fmt.Money(cash) + "\nКарта: " + Fmt.Money(card)
                + "\nВозвраты: " + Fmt.Money(refCash + refCard) + "\nВнесено: " + Fmt.Money(s.CashInTotal) + "\nИзъято: " + Fmt.Money(s.CashOutTotal)
+               + (s.CashRoundingDiff != 0 ? "\nОкругление наличных: " + Fmt.Money(s.CashRoundingDiff) : "")
                + "\nВ денежном ящике: " + Fmt.Money(inDrawer);
     }
 

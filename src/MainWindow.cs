@@ -33,6 +33,9 @@ public partial class MainWindow : Window
             // Reaching the server proves the connection, but the status text can still show
             // offline while sales remain queued.
             SetOnline(true);                              // дошли по сети, значит связь есть
+            // Остатки — с сервера, пока у кассы нет неотправленных продаж и документов.
+            if (App.Data.Outbox.Count == 0 && App.Data.CafeOutbox.Count == 0 && App.Data.StockOutbox.Count == 0)
+                await PullServerStockAsync(Inv.FirstWhId);
         }
         else if (App.Data.Menu is { } cached)
         {

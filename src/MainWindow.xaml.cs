@@ -554,6 +554,8 @@ public partial class MainWindow : Window
         ApplyIdleSetting();
         PreviewMouseDown += (s, e) => ResetIdle();
         PreviewMouseMove += (s, e) => ResetIdle();
+        // Сканер-клавиатура печатает код в текущей раскладке: в строке сканера — английская.
+        ScanBox.GotKeyboardFocus += (s, e) => { if (App.Data.KbAutoLayout) try { System.Windows.Input.InputLanguageManager.Current.CurrentInputLanguage = CultureInfo.GetCultureInfo("en-US"); } catch { } };
         StateChanged += (s, e) =>
         {
             // While minimized, polling and the clock stop. Restoring restarts them and polls once
@@ -575,7 +577,9 @@ public partial class MainWindow : Window
             // The cashier is resolved again after LoadMenu, which may change the available data.
             ResolveCurrentCashier();
             await LoadMenu();
+            if (Application.Current.MainWindow != this) return;   // LoadMenu вернул ко входу
             ResolveCurrentCashier();
+            EnsureCashier();
             await FlushOutbox();
             await FlushStockOutboxAsync();
             if (App.Data.Configured != true) MaybeFirstRun();

@@ -40,6 +40,21 @@ namespace PelmeVio
             // missing category or markup leaves the base price.
             return Math.Round(b * (1 + mk / 100.0), 2);
         }
+        /// <summary>Наценка самовывоза или доставки на товары, в процентах (0 — в зале).</summary>
+        public static double OrderTypeMarkupPct(string? orderType) => orderType switch
+        {
+            "takeaway" => App.Data.PricePickupPct,
+            "delivery" => App.Data.PriceDeliveryPct,
+            _ => 0,
+        };
+
+        /// <summary>Цена товара в чеке при смене типа заказа: с наценки fromType на наценку toType.</summary>
+        public static double ForOrderType(double price, string? fromType, string? toType) =>
+            Math.Round(Math.Round(price / (1 + OrderTypeMarkupPct(fromType) / 100), 2) * (1 + OrderTypeMarkupPct(toType) / 100), 2);
+
+        /// <summary>Наличные к оплате: с «Округлять наличные» — до целого рубля вниз, в пользу покупателя.</summary>
+        public static double CashDue(double total) => App.Data.CashRounding ? Math.Floor(total + 0.005) : total;
+
         /// <summary>Наценка категории в процентах (0, когда нет).</summary>
         public static double MarkupOf(int categoryId) =>
             App.Data.CategoryMarkup != null && App.Data.CategoryMarkup.TryGetValue(categoryId, out var m) ? m : 0;

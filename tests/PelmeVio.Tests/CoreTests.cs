@@ -139,6 +139,19 @@ public class PricingTests : TestEnv
     }
 
     [Fact]
+    public void OrderTypeMarkup_AndCashRounding()
+    {
+        App.Data.PricePickupPct = 10;
+        App.Data.PriceDeliveryPct = 5;
+        Assert.Equal(366.66, Pricing.ForOrderType(333.33, "dine_in", "takeaway"));
+        Assert.Equal(333.33, Pricing.ForOrderType(366.66, "takeaway", "dine_in"));
+        Assert.Equal(350, Pricing.ForOrderType(366.66, "takeaway", "delivery"));
+        Assert.Equal(99.99, Pricing.CashDue(99.99));
+        App.Data.CashRounding = true;
+        Assert.Equal(99, Pricing.CashDue(99.99));
+    }
+
+    [Fact]
     public void CategoryMarkupSaved_ChangesShopPrice_AndQueuesSync()
     {
         App.Data.PosMode = "shop";
