@@ -95,9 +95,13 @@ public static class Api
     }
 
     // ─── Вход кассира ────────────────────────────────────────────────
-    public static Task<Envelope<StationLoginData>> LoginAsync(string login, string password, int? shopId = null) =>
-        Send<StationLoginData>(HttpMethod.Post, "api/v1/seller/pos/login",
+    public static Task<Envelope<StationLoginData>> LoginAsync(string login, string password, int? shopId = null)
+    {
+        // Новый вход — новое окно кассы: его первый опрос заказов получает полный список.
+        Etags.Clear();
+        return Send<StationLoginData>(HttpMethod.Post, "api/v1/seller/pos/login",
             new LoginReq { Login = login, Password = password, ShopId = shopId });
+    }
 
     public static Task<Envelope<StationCheckData>> CheckAsync() =>
         Send<StationCheckData>(HttpMethod.Get, "api/v1/station/check");
@@ -224,8 +228,10 @@ public static class Api
             // key. It is only replaced when the server sends a non-empty ETag.
             if (!string.IsNullOrEmpty(tag)) Etags[path] = tag;
             // Пустой ответ — не NullReference, а понятная ошибка.
-            return JsonSerializer.Deserialize<Envelope<T>>(await res.Content.ReadAsStringAsync(), Json)
+            var env = JsonSerializer.Deserialize<Envelope<T>>(await res.Content.ReadAsStringAsync(), Json)
                    ?? new Envelope<T> { Ok = false, Error = "Пустой ответ (" + (int)res.StatusCode + ")" };
+            env.HttpStatus = (int)res.StatusCode;
+            return env;
         }
         catch (Exception ex)
         {

@@ -49,6 +49,7 @@ namespace PelmeVio
                         SetOnline(false);
                         UpdateOnlineText();
                     }
+                    else if (env is { Unauthorized: true }) { SetOnline(false); NotifyStationUnauthorized(env.Error); }
                     return;
                 }
                 if (!_online)

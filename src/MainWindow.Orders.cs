@@ -171,9 +171,10 @@ public partial class MainWindow
             {
                 var r = MessageBox.Show("Оплата заказа на " + Fmt.Money(o.Total) + ".\nДа — наличными, Нет — картой.", "Оплата", MessageBoxButton.YesNoCancel);
                 if (r == MessageBoxResult.Cancel) return;
-                bool cash = r == MessageBoxResult.Yes;
-                await SendOrQueueCafePay(o.Id, cash ? "cash" : "card", cash ? o.Total : 0, cash ? 0 : o.Total);
+                TakeIntoCheck(o);
+                if (_editingIncomingId == o.Id) await Pay(r == MessageBoxResult.Yes ? "cash" : "card");
             });
+        if (o.Type == "delivery" && o.CourierCashStatus == "pending") Act("Наличные курьера", false, () => CourierCashAsync(o));
         Act("В чек", false, () => { TakeIntoCheck(o); return Task.CompletedTask; });
         Act("Чат", false, () => { new OrderChatWindow(o.Id, o.Number) { Owner = this }.Show(); return Task.CompletedTask; });
         if (o.CanEdit) Act("Изменить состав", false, () => EditOrderAsync(o));
@@ -211,6 +212,56 @@ public partial class MainWindow
         _ordersOpen = false;
         OrdersView.Visibility = Visibility.Collapsed;
         UpdateTotal();
+    }
+
+    /// <summary>Наличные, которые курьер получил по заказу; недостача остаётся за заказом в _courierCashLeft.</summary>
+    private async Task CourierCashAsync(IncomingOrder o)
+    {
+        var taken = Dialogs.AskNumber(this, "Наличные курьера", "Заказ №" + (o.Number ?? o.Id) + ": получено от курьера:", _courierCashLeft.TryGetValue(o.Id, out var left) ? left : o.Total);
+        if (taken is not > 0) return;
+        var r = await Api.CafeCourierCashAsync(o.Id, taken.Value);
+        if (!r.Ok || r.Data == null) { MessageBox.Show(r.Error ?? "Сервер не принял сумму", "Наличные курьера"); return; }
+        if (r.Data.Diff < -0.005) _courierCashLeft[o.Id] = Math.Round(-r.Data.Diff, 2);
+        else _courierCashLeft.Remove(o.Id);
+        MessageBox.Show("Ожидалось: " + Fmt.Money(r.Data.Expected) + "\nПолучено: " + Fmt.Money(r.Data.Taken) + "\nРазница: " + Fmt.Money(r.Data.Diff), "Наличные курьера");
+    }
+
+    /// <summary>Сдачи курьеров: подтверждённая сумма идёт в смену (наличные в ящике).</summary>
+    private async void CourierHandovers_Click(object sender, RoutedEventArgs e)
+    {
+        var r = await Api.CourierHandoversAsync();
+        if (!r.Ok || r.Data == null) { MessageBox.Show(r.Error ?? "Сервер недоступен", "Сдачи курьеров"); return; }
+        var win = new Window { Title = "Сдачи курьеров", Owner = this, Width = 560, SizeToContent = SizeToContent.Height, MaxHeight = 700,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Hex("#171a21"), Foreground = Theme.Ink };
+        var root = new StackPanel { Margin = new Thickness(18) };
+        if (r.Data.Count == 0) root.Children.Add(new TextBlock { Text = "Неподтверждённых сдач нет", Foreground = Theme.Dim });
+        foreach (var h in r.Data)
+        {
+            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+            var ok = InvBtn("Подтвердить", true);
+            DockPanel.SetDock(ok, Dock.Right);
+            ok.Click += async (_, _) =>
+            {
+                if (!_shift.Open) { MessageBox.Show(win, "Смена не открыта.", "Сдачи курьеров"); return; }
+                var taken = Dialogs.AskNumber(win, "Сдача курьера", (h.Courier ?? "Курьер") + ": принято наличных:", h.AmountDeclared);
+                if (taken is not > 0) return;
+                ok.IsEnabled = false;
+                var c = await Api.ConfirmCourierHandoverAsync(h.Id, taken.Value);
+                if (!c.Ok || c.Data == null) { ok.IsEnabled = true; MessageBox.Show(win, c.Error ?? "Сервер не принял сдачу", "Сдачи курьеров"); return; }
+                _shift.CourierHandoverTotal = Math.Round(_shift.CourierHandoverTotal + c.Data.Taken, 2);
+                PersistShift();
+                Audit("courier_handover", c.Data.Taken, message: h.Courier);
+                row.IsEnabled = false;
+                MessageBox.Show(win, "Принято " + Fmt.Money(c.Data.Taken) + ", закрыто заказов: " + c.Data.OrdersSettled
+                    + (c.Data.LeftUnallocated != 0 ? "\nНе распределено: " + Fmt.Money(c.Data.LeftUnallocated) : ""), "Сдачи курьеров");
+            };
+            row.Children.Add(ok);
+            row.Children.Add(new TextBlock { Text = (h.Courier ?? "Курьер") + "  ·  заявлено " + Fmt.Money(h.AmountDeclared) + "\nЗаказы: " + string.Join(", ", h.Orders),
+                TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+            root.Children.Add(row);
+        }
+        win.Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        win.ShowDialog();
     }
 
     private async Task EditOrderAsync(IncomingOrder o)

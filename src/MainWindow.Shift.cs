@@ -29,10 +29,11 @@ public partial class MainWindow
     {
         double cash = s.Orders.Sum(o => o.CashPart), card = s.Orders.Sum(o => o.CardPart);
         double refCash = s.Orders.Sum(o => o.RefundCash) + s.RefundCashOther, refCard = s.Orders.Sum(o => o.RefundCard) + s.RefundCardOther;
-        double inDrawer = s.OpeningCash + cash - refCash + s.CashInTotal - s.CashOutTotal + s.CashRoundingDiff;
+        double inDrawer = s.OpeningCash + cash - refCash + s.CashInTotal - s.CashOutTotal + s.CashRoundingDiff + s.CourierHandoverTotal;
         return "Чеков: " + s.Orders.Count + "\nНаличные: " + Fmt.Money(cash) + "\nКарта: " + Fmt.Money(card)
                + "\nВозвраты: " + Fmt.Money(refCash + refCard) + "\nВнесено: " + Fmt.Money(s.CashInTotal) + "\nИзъято: " + Fmt.Money(s.CashOutTotal)
                + (s.CashRoundingDiff != 0 ? "\nОкругление наличных: " + Fmt.Money(s.CashRoundingDiff) : "")
+               + (s.CourierHandoverTotal != 0 ? "\nСдачи курьеров: " + Fmt.Money(s.CourierHandoverTotal) : "")
                + "\nВ денежном ящике: " + Fmt.Money(inDrawer);
     }
 

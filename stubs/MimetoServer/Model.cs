@@ -178,6 +178,7 @@ public class Order
     public bool CanEdit { get; set; }
     public int Rev { get; set; }
     public string? CourierCashStatus { get; set; }
+    [JsonIgnore] public double CourierCashTaken { get; set; }
     public bool Issued => Status == "issued";
     public bool Assembled => Status is "cooking" or "issued";
     public int ChatUnread => Chat.Count(m => !m.Mine && !m.Read);

@@ -401,8 +401,10 @@ public class Stub
                 o.PaymentStatus = "paid"; o.PaymentType = p.PaymentMethod; break;
             case "courier-cash":
                 var taken = b?.TryGetProperty("taken", out var v) == true ? v.GetDouble() : 0;
-                o.CourierCashStatus = "handed";
-                return Ok(new { settled = taken >= o.Total - 0.005, expected = o.Total, taken, diff = Math.Round(taken - o.Total, 2) });
+                var expected = Math.Round(o.Total - o.CourierCashTaken, 2);
+                o.CourierCashTaken = Math.Round(o.CourierCashTaken + taken, 2);
+                if (taken >= expected - 0.005) o.CourierCashStatus = "handed";
+                return Ok(new { settled = taken >= expected - 0.005, expected, taken, diff = Math.Round(taken - expected, 2) });
             default: return Fail(404, "Неизвестное действие");
         }
         return Ok(new { o.Id, o.Status, o.PaymentStatus });

@@ -185,6 +185,17 @@ public class IncomingOrderTests : ServerEnv
     }
 
     [Fact]
+    public async Task Poll_AfterReLogin_GetsFullList_AndSeesLostSession()
+    {
+        Assert.False((await Api.GetIncomingOrdersAsync("api/v1/station/orders")).NotModified);
+        Assert.True((await Api.GetIncomingOrdersAsync("api/v1/station/orders")).NotModified);
+        await LoginAsync();
+        Assert.Equal(2, (await Api.GetIncomingOrdersAsync("api/v1/station/orders")).Data!.Count);
+        Api.Token = "stale";
+        Assert.True((await Api.GetIncomingOrdersAsync("api/v1/station/orders")).Unauthorized);
+    }
+
+    [Fact]
     public async Task DeskSale_IsNotAnIncomingOrder()
     {
         var sale = await Api.CreateOrderAsync(new OrderReq { IdempotencyKey = "pos-1", Source = "pos", PaidCash = 350, Items = { new OrderItemReq { Id = 101 } } });
@@ -221,6 +232,8 @@ public class IncomingOrderTests : ServerEnv
     {
         var cash = (await Api.CafeCourierCashAsync(5001, 800)).Data!;
         Assert.Equal((820.0, -20.0, false), (cash.Expected, cash.Diff, cash.Settled));
+        var rest = (await Api.CafeCourierCashAsync(5001, 20)).Data!;
+        Assert.Equal((20.0, true), (rest.Expected, rest.Settled));
         var h = (await Api.CourierHandoversAsync()).Data!.Single();
         var done = (await Api.ConfirmCourierHandoverAsync(h.Id, 900)).Data!;
         Assert.Equal((1, 80.0), (done.OrdersSettled, done.LeftUnallocated));
