@@ -210,7 +210,7 @@ public partial class MainWindow
 
     private void CartPlus_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.Tag is not CartLine l || l.MarkingCode != null) return;
+        if ((sender as FrameworkElement)?.Tag is not CartLine l || l.MarkingCode != null || l.GiftCardCode != null) return;
         l.Qty = Math.Round(l.Qty + Step(l), 3);
         UpdateTotal();
     }
@@ -251,6 +251,18 @@ public partial class MainWindow
     private void PayCash_Click(object sender, RoutedEventArgs e) => _ = Pay("cash");
     private void PayCard_Click(object sender, RoutedEventArgs e) => _ = Pay("card");
     private void PayMixed_Click(object sender, RoutedEventArgs e) => _ = Pay("mixed");
+    private void PayGift_Click(object sender, RoutedEventArgs e) => _ = Pay("gift");
+
+    /// <summary>Продажа подарочной карты: карта выпускается неактивной и включается после оплаты чека.</summary>
+    private async void SellGiftCard_Click(object sender, RoutedEventArgs e)
+    {
+        var amount = Dialogs.AskNumber(this, "Подарочная карта", "Номинал карты, ₽:", 0);
+        if (amount is not > 0) return;
+        var r = await Api.GiftcardIssueAsync(amount.Value, pending: true);
+        if (!r.Ok || r.Data?.Code == null) { MessageBox.Show(r.Error ?? "Сервер не выпустил карту", "Подарочная карта"); return; }
+        _cart.Add(new CartLine { Key = "gift|" + r.Data.Code, Name = "Подарочная карта " + r.Data.Code, IsService = true, UnitPrice = amount.Value, BasePrice = amount.Value, GiftCardCode = r.Data.Code });
+        UpdateTotal();
+    }
 
     private bool _paying;
 
@@ -273,25 +285,45 @@ public partial class MainWindow
                 .Where(g => g.Sum(l => l.Qty) > Inv.Get(Inv.FirstWhId, g.Key) + 1e-9).Select(g => g.First().Name + " (остаток " + Inv.Get(Inv.FirstWhId, g.Key).ToString("0.###") + ")").ToList();
             if (shortOf.Count > 0) { MessageBox.Show("Недостаточно остатка:\n" + string.Join("\n", shortOf), "Оплата"); return; }
         }
-        double cash = 0, card = 0, roundDiff = 0;
+        double cash = 0, card = 0, roundDiff = 0, gift = 0;
+        string? giftCode = null;
+        if (method == "gift")
+        {
+            // Подарочная карта платит сколько может; остаток — наличными или картой.
+            giftCode = Dialogs.AskText(this, "Подарочная карта", "Код подарочной карты:", "")?.Trim();
+            if (string.IsNullOrEmpty(giftCode)) return;
+            var info = await Api.GiftcardCheckAsync(giftCode);
+            if (!info.Ok || info.Data == null) { MessageBox.Show(info.Error ?? "Карта не найдена", "Подарочная карта"); return; }
+            if (info.Data.Status != "active") { MessageBox.Show("Карта " + giftCode + " не активна (" + info.Data.Status + ").", "Подарочная карта"); return; }
+            gift = Math.Round(Math.Min(info.Data.Balance, total), 2);
+            if (gift <= 0) { MessageBox.Show("На карте нет средств.", "Подарочная карта"); return; }
+            double rest = Math.Round(total - gift, 2);
+            var choice = MessageBox.Show("Баланс карты " + Fmt.Money(info.Data.Balance) + ", списать " + Fmt.Money(gift) + "."
+                + (rest > 0 ? "\nОстаток " + Fmt.Money(rest) + ": Да — наличными, Нет — картой." : ""), "Подарочная карта", rest > 0 ? MessageBoxButton.YesNoCancel : MessageBoxButton.OKCancel);
+            if (choice == MessageBoxResult.Cancel) return;
+            method = rest <= 0 ? "gift" : choice == MessageBoxResult.Yes ? "cash" : "card";
+        }
+        double due = Math.Round(total - gift, 2);
         if (method == "cash")
         {
-            double due = Pricing.CashDue(total);
-            var given = Dialogs.AskNumber(this, "Наличные", "К оплате " + Fmt.Money(due) + ".\nПолучено от покупателя:", due);
+            double toPay = Pricing.CashDue(due);
+            var given = Dialogs.AskNumber(this, "Наличные", "К оплате " + Fmt.Money(toPay) + ".\nПолучено от покупателя:", toPay);
             if (given == null) return;
-            if (given.Value + 0.005 < due) { MessageBox.Show("Получено меньше суммы чека.", "Оплата"); return; }
-            cash = total;
-            roundDiff = Math.Round(due - total, 2);
-            if (given.Value > due) PosToast.Show(this, "Сдача", null, Fmt.Money(given.Value - due), 8);
+            if (given.Value + 0.005 < toPay) { MessageBox.Show("Получено меньше суммы чека.", "Оплата"); return; }
+            cash = due;
+            roundDiff = Math.Round(toPay - due, 2);
+            if (given.Value > toPay) PosToast.Show(this, "Сдача", null, Fmt.Money(given.Value - toPay), 8);
         }
-        else if (method == "card") card = total;
-        else
+        else if (method == "card") card = due;
+        else if (method == "mixed")
         {
             var c = Dialogs.AskNumber(this, "Смешанная оплата", "К оплате " + Fmt.Money(total) + ".\nНаличными (остальное — картой):", 0);
             if (c == null || c.Value < 0 || c.Value > total) return;
             cash = Math.Round(c.Value, 2);
             card = Math.Round(total - cash, 2);
         }
+        // Деньги карты пробиты чеком при её продаже: этот чек — на остаток, позиции уменьшены в той же доле.
+        if (gift > 0) items = items.Select(i => i with { Price = Math.Round(i.Price * due / total, 2) }).ToList();
 
         _paying = true;
         try
@@ -299,16 +331,25 @@ public partial class MainWindow
             var fiscal = Fiscal;
             fiscal.BuyerContact = _customerEmail ?? _customerPhone;
             PosPromo.ReceiptNote = promo && _promoPreview!.Applied.Count > 0 ? "Акции: " + string.Join(", ", _promoPreview.Applied.Select(a => a.Name)) : null;
-            string? err;
-            bool ok = method == "mixed"
-                ? fiscal.PrintSaleMixed(items, cash, card, _cashier, out err)
-                : fiscal.PrintSale(items, total, method == "cash" ? PayKind.Cash : PayKind.Card, _cashier, out err);
-            if (!ok) { MessageBox.Show("Чек не пробит: " + err + "\nПродажа не проведена.", "ККТ", MessageBoxButton.OK, MessageBoxImage.Error); return; }
-
             var key = Guid.NewGuid().ToString("N");
+            if (giftCode != null)
+            {
+                var rd = await Api.GiftcardRedeemAsync(giftCode, gift, null, "redeem-" + key);
+                if (!rd.Ok) { MessageBox.Show("Карта не списана: " + rd.Error, "Подарочная карта"); return; }
+            }
+            string? err = null;
+            bool ok = giftCode != null && due <= 0 || (method == "mixed" || gift > 0
+                ? fiscal.PrintSaleMixed(items, cash, card, _cashier, out err)
+                : fiscal.PrintSale(items, total, method == "cash" ? PayKind.Cash : PayKind.Card, _cashier, out err));
+            if (!ok)
+            {
+                if (giftCode != null) _ = Api.GiftcardRefundAsync(giftCode, gift, "undo-" + key, "чек не пробит");
+                MessageBox.Show("Чек не пробит: " + err + "\nПродажа не проведена.", "ККТ", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var order = new ShiftOrder
             {
-                Number = ++_shift.LocalCounter, Total = total, CashPart = cash, CardPart = card, At = DateTime.Now, Payment = method,
+                Number = ++_shift.LocalCounter, Total = total, CashPart = cash, CardPart = card, PaidGiftCode = giftCode, GiftPart = gift, At = DateTime.Now, Payment = method,
                 CashierName = _cashier, Type = _orderType, ServerOrderKey = key, ServerOrderId = _editingIncomingId,
                 Lines = _cart.Select((l, i) => new ShiftLine
                 {
@@ -320,9 +361,17 @@ public partial class MainWindow
             _shift.CashRoundingDiff = Math.Round(_shift.CashRoundingDiff + roundDiff, 2);
             PersistShift();
             foreach (var l in _cart.Where(l => !l.IsService)) Inv.Add(Inv.FirstWhId, l.ProductId, -l.Qty);
+            foreach (var l in _cart.Where(l => l.GiftCardCode != null))
+            {
+                App.Data.GiftActivateOutbox.Add(l.GiftCardCode!);
+                PosToast.Show(this, "Подарочная карта продана", null, l.GiftCardCode, 15);
+            }
+            // Сама подарочная карта живёт на сервере по своему коду, в заказ уходят остальные позиции.
+            var sold = _cart.Where(l => l.GiftCardCode == null).ToList();
 
             if (_editingIncomingId is long incoming)
                 _ = SendOrQueueCafePay(incoming, method, cash, card);
+            else if (sold.Count == 0) Storage.Save(App.Data);
             else if (Pricing.ShopMode)
             {
                 App.Data.Outbox.Add(new PendingOrder
@@ -330,7 +379,7 @@ public partial class MainWindow
                     LocalNumber = order.Number, At = DateTime.Now,
                     Payload = new OrderReq
                     {
-                        Items = _cart.Select(l => new OrderItemReq
+                        Items = sold.Select(l => new OrderItemReq
                         {
                             Id = l.IsService ? -l.ProductId : l.ProductId, Qty = l.Qty, Modifiers = l.ModifierIds.Count > 0 ? l.ModifierIds.ToList() : null,
                             Price = l.IsService ? null : Fmt.Wire(l.UnitPrice), Kind = l.IsService ? "service" : null,
@@ -345,7 +394,7 @@ public partial class MainWindow
             else
                 _ = SendOrQueueCafeOrder(new CafeOrderReq
                 {
-                    Items = _cart.Select(l => new CafeOrderItemReq
+                    Items = sold.Select(l => new CafeOrderItemReq
                     {
                         ProductId = l.IsService ? null : l.ProductId, Name = l.Name, Qty = l.Qty, Price = l.UnitPrice,
                         Modifiers = string.IsNullOrEmpty(l.ModsLabel) ? null : l.ModsLabel, ModifierIds = l.ModifierIds.Count > 0 ? l.ModifierIds.ToList() : null,

@@ -34,6 +34,7 @@ public partial class MainWindow
                + "\nВозвраты: " + Fmt.Money(refCash + refCard) + "\nВнесено: " + Fmt.Money(s.CashInTotal) + "\nИзъято: " + Fmt.Money(s.CashOutTotal)
                + (s.CashRoundingDiff != 0 ? "\nОкругление наличных: " + Fmt.Money(s.CashRoundingDiff) : "")
                + (s.CourierHandoverTotal != 0 ? "\nСдачи курьеров: " + Fmt.Money(s.CourierHandoverTotal) : "")
+               + (s.Orders.Any(o => o.GiftPart > 0) ? "\nПодарочными картами: " + Fmt.Money(s.Orders.Sum(o => o.GiftPart - o.RefundGift)) : "")
                + "\nВ денежном ящике: " + Fmt.Money(inDrawer);
     }
 
@@ -188,8 +189,8 @@ public partial class MainWindow
         var whole = InvBtn("Вернуть чек", false);
         var lines = InvBtn("Вернуть позиции", false);
         var close = InvBtn("Закрыть", true);
-        whole.Click += (_, _) => { if (grid.SelectedItem is JournalRow r) { ReturnCheck(win, r.O!, true); Reload(); } };
-        lines.Click += (_, _) => { if (grid.SelectedItem is JournalRow r) { ReturnCheck(win, r.O!, false); Reload(); } };
+        whole.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.O!, true); Reload(); } };
+        lines.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.O!, false); Reload(); } };
         close.Click += (_, _) => win.Close();
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         bar.Children.Add(whole); bar.Children.Add(lines); bar.Children.Add(close);
@@ -202,7 +203,7 @@ public partial class MainWindow
     }
 
     /// <summary>Возврат всего чека или выбранных позиций, не больше того, что ещё не возвращено.</summary>
-    private void ReturnCheck(Window owner, ShiftOrder o, bool whole)
+    private async Task ReturnCheck(Window owner, ShiftOrder o, bool whole)
     {
         var left = o.Lines.Where(l => NetQty(l) > 1e-9).ToList();
         if (left.Count == 0 || NetTotal(o) <= 0) { MessageBox.Show(owner, "По чеку №" + o.Number + " уже всё возвращено.", "Возврат"); return; }
@@ -223,14 +224,28 @@ public partial class MainWindow
             !ConfirmByApproval(owner, "return", "Возврат по чеку №" + o.Number, "", NetTotal(o), NetTotal(o) - amount,
                 whole ? null : string.Join(", ", picks.Select(p => p.line.Name))))
             return;
+        // Часть, оплаченная подарочной картой, возвращается на карту; чек возврата — на деньги.
+        double gift = o.PaidGiftCode == null ? 0 : Math.Round(Math.Min(amount, Math.Max(0, o.GiftPart - o.RefundGift)), 2);
+        double money = Math.Round(amount - gift, 2);
         double cashLeft = Math.Max(0, o.CashPart - o.RefundCash);
-        double cash = Math.Min(amount, cashLeft), card = Math.Round(amount - cash, 2);
-        var items = picks.Select(p => new FiscalPosition(p.line.Name, p.line.Price, p.qty, p.line.Unit, p.line.IsService, p.line.MarkingCode)).ToList();
-        string? err;
-        bool ok = cash > 0 && card > 0 && Fiscal is AtolRuntimeFptr atol
+        double cash = Math.Min(money, cashLeft), card = Math.Round(money - cash, 2);
+        var items = picks.Select(p => new FiscalPosition(p.line.Name, gift > 0 ? Math.Round(p.line.Price * money / amount, 2) : p.line.Price, p.qty, p.line.Unit, p.line.IsService, p.line.MarkingCode)).ToList();
+        var giftKey = "return-" + o.ServerOrderKey + "-" + o.ReturnedAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        if (gift > 0)
+        {
+            var rf = await Api.GiftcardRefundAsync(o.PaidGiftCode!, gift, giftKey, "возврат по чеку №" + o.Number);
+            if (!rf.Ok) { MessageBox.Show(owner, "На подарочную карту не вернулось: " + rf.Error + "\nВозврат не проведён.", "Возврат"); return; }
+        }
+        string? err = null;
+        bool ok = money <= 0 || (cash > 0 && card > 0 && Fiscal is AtolRuntimeFptr atol
             ? atol.PrintReturnMixed(items, cash, card, _cashier, out err)
-            : Fiscal.PrintReturn(items, amount, card > cash ? PayKind.Card : PayKind.Cash, _cashier, out err);
-        if (!ok) { MessageBox.Show(owner, "Чек возврата не пробит: " + err, "Возврат"); return; }
+            : Fiscal.PrintReturn(items, money, card > cash ? PayKind.Card : PayKind.Cash, _cashier, out err));
+        if (!ok)
+        {
+            if (gift > 0) _ = Api.GiftcardRedeemAsync(o.PaidGiftCode!, gift, null, "undo-" + giftKey);
+            MessageBox.Show(owner, "Чек возврата не пробит: " + err, "Возврат");
+            return;
+        }
         foreach (var (line, qty) in picks)
         {
             line.ReturnedQty = Math.Round(line.ReturnedQty + qty, 3);
@@ -239,6 +254,7 @@ public partial class MainWindow
         o.ReturnedAmount = Math.Round(o.ReturnedAmount + amount, 2);
         o.RefundCash = Math.Round(o.RefundCash + cash, 2);
         o.RefundCard = Math.Round(o.RefundCard + card, 2);
+        o.RefundGift = Math.Round(o.RefundGift + gift, 2);
         o.Returned = o.Lines.All(l => NetQty(l) <= 1e-9);
         var subset = picks.Select(p => new ShiftLine { ProductId = p.line.ProductId, Name = p.line.Name, Qty = p.qty, Price = p.line.Price, IsService = p.line.IsService, Unit = p.line.Unit }).ToList();
         QueueMarketplaceReturn(o, subset, amount, whole);
@@ -247,6 +263,7 @@ public partial class MainWindow
         Audit("return", amount, o.Number, whole ? "весь чек" : string.Join(", ", subset.Select(l => l.Name + " × " + l.Qty)));
         if (cash > 0) OpenDrawer();
         _ = FlushOutbox();
-        MessageBox.Show(owner, "Возврат " + Fmt.Money(amount) + (cash > 0 ? "\nНаличными: " + Fmt.Money(cash) : "") + (card > 0 ? "\nНа карту: " + Fmt.Money(card) : ""), "Возврат");
+        MessageBox.Show(owner, "Возврат " + Fmt.Money(amount) + (cash > 0 ? "\nНаличными: " + Fmt.Money(cash) : "") + (card > 0 ? "\nНа карту: " + Fmt.Money(card) : "")
+            + (gift > 0 ? "\nНа подарочную карту " + o.PaidGiftCode + ": " + Fmt.Money(gift) : ""), "Возврат");
     }
 }
