@@ -28,6 +28,7 @@ public class AppData
     public string? Token { get; set; }
     public string? LastLogin { get; set; }
     public string? ShopName { get; set; }
+    public int ShopId { get; set; }
     public KioskMenu? Menu { get; set; }
     public bool? Configured { get; set; }
     public string? LastCashier { get; set; }

@@ -81,6 +81,7 @@ public class LoginWindow : Window
         a.Token = d.Token;
         Api.Token = d.Token;
         a.ShopName = d.ShopName;
+        a.ShopId = d.ShopId;
         if (string.IsNullOrEmpty(a.PosMode) && d.ShopType is "shop" or "cafe") a.PosMode = d.ShopType;
         MainWindow.ApplyRequisites(d.Requisites);
         if (d.CafeSettings is { } cs) { a.PickerEnabled = cs.PickerEnabled; a.CourierCashToTill = cs.CourierCashToTill; }

@@ -125,6 +125,7 @@ public partial class MainWindow
             });
         UpdateTotal();
         FocusSearch();
+        if (!p.IsService) await ShowUpsellAsync(p);
     }
 
     /// <summary>Окно модификаторов; null — отмена.</summary>
@@ -236,10 +237,47 @@ public partial class MainWindow
 
     private void Customer_Click(object sender, RoutedEventArgs e) => AttachCustomer();
 
+    /// <summary>Адрес доставки: ввод, подсказки сервера, выбор номером; null — отмена или адрес не найден.</summary>
+    private async Task<AddrSuggest?> AskDeliveryAddressAsync()
+    {
+        var text = Dialogs.AskText(this, "Доставка", "Адрес доставки:", "");
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var r = await Api.AddressSuggestAsync(text.Trim());
+        var found = r is { Ok: true, Data: { } } ? r.Data.Where(a => a.Lat != null && a.Lng != null).ToList() : new List<AddrSuggest>();
+        if (found.Count == 0) { MessageBox.Show(r.Ok ? "Адрес не найден: " + text.Trim() : r.Error ?? "Сервер недоступен", "Доставка"); return null; }
+        var pick = Dialogs.AskText(this, "Доставка", "Номер адреса:\n" + string.Join("\n", found.Select((a, i) => (i + 1) + ". " + a.Value)), "1");
+        return int.TryParse(pick, out var n) && n >= 1 && n <= found.Count ? found[n - 1] : null;
+    }
+
+    /// <summary>Рекомендации к добавленному товару — кнопками под чеком; список с сервера берётся один раз на товар.</summary>
+    private async Task ShowUpsellAsync(Product p)
+    {
+        _upsellForPid = p.Id;
+        if (!_upsellCache.TryGetValue(p.Id, out var recs))
+        {
+            var r = await Api.GetRecommendedAsync(p.Id);
+            recs = r is { Ok: true, Data: { } } ? r.Data : new List<Product>();
+            if (r.Ok) _upsellCache[p.Id] = recs;
+        }
+        if (_upsellForPid != p.Id) return;
+        foreach (var bar in new[] { UpsellBar, ShopUpsellBar })
+        {
+            bar.Children.Clear();
+            foreach (var rp in recs.Where(x => _byId.ContainsKey(x.Id)).Take(4).Select(x => _byId[x.Id]))
+            {
+                var b = InvBtn("+ " + rp.Name, false);
+                b.Margin = new Thickness(0, 0, 6, 6);
+                b.Click += (_, _) => _ = AddProduct(rp);
+                bar.Children.Add(b);
+            }
+        }
+    }
+
     /// <summary>Пустой чек без клиента, акций и привязки к заказу.</summary>
     private void ResetCheck()
     {
         _cart.Clear();
+        UpsellBar.Children.Clear(); ShopUpsellBar.Children.Clear();
         _editingIncomingId = null;
         _customerPhone = _customerEmail = _promoCode = null;
         _spendPoints = 0;
@@ -271,6 +309,22 @@ public partial class MainWindow
         if (_cart.Count == 0 || _paying) return;
         if (!_shift.Open) { MessageBox.Show("Смена не открыта. Откройте смену: меню «Смена».", "Оплата"); return; }
         if (!EnsureCashier()) return;
+        // Доставка кафе: адрес из подсказок сервера, цена по зоне — отдельной позицией чека.
+        AddrSuggest? addr = null;
+        double deliveryPrice = 0;
+        if (_orderType == "delivery" && _editingIncomingId == null && !Pricing.ShopMode)
+        {
+            if (_cart.FirstOrDefault(l => l.Key == "delivery") is { } old) { _cart.Remove(old); UpdateTotal(); }
+            addr = await AskDeliveryAddressAsync();
+            if (addr == null) return;
+            var q = await Api.DeliveryQuoteAsync(App.Data.ShopId, addr.Lat!.Value, addr.Lng!.Value, Math.Round(_cart.Sum(l => l.LineSum), 2));
+            if (!q.Ok || q.Data == null) { MessageBox.Show(q.Error ?? "Сервер недоступен", "Доставка"); return; }
+            if (!q.Data.Available) { MessageBox.Show("Доставка недоступна: " + (q.Data.Reason ?? "адрес вне зоны доставки"), "Доставка"); return; }
+            if (q.Data.BelowMin) { MessageBox.Show("Минимальный заказ на доставку в зону «" + q.Data.Zone + "» — " + Fmt.Money(q.Data.MinOrder) + ".", "Доставка"); return; }
+            deliveryPrice = q.Data.FreeApplies ? 0 : q.Data.DeliveryPrice;
+            if (deliveryPrice > 0) _cart.Add(new CartLine { Key = "delivery", Name = "Доставка", IsService = true, UnitPrice = deliveryPrice, BasePrice = deliveryPrice });
+            UpdateTotal();
+        }
         double sub = Math.Round(_cart.Sum(l => l.LineSum), 2);
         bool promo = _promoPreview != null && _promoSig == PromoSignature();
         double total = Math.Max(0, Math.Round(sub - (promo ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0), 2));
@@ -367,7 +421,7 @@ public partial class MainWindow
                 PosToast.Show(this, "Подарочная карта продана", null, l.GiftCardCode, 15);
             }
             // Сама подарочная карта живёт на сервере по своему коду, в заказ уходят остальные позиции.
-            var sold = _cart.Where(l => l.GiftCardCode == null).ToList();
+            var sold = _cart.Where(l => l.GiftCardCode == null && l.Key != "delivery").ToList();
 
             if (_editingIncomingId is long incoming)
                 _ = SendOrQueueCafePay(incoming, method, cash, card);
@@ -401,6 +455,7 @@ public partial class MainWindow
                     }).ToList(),
                     Phone = _customerPhone, DeliveryType = _orderType, IdempotencyKey = key, PaidMethod = method, PaidCash = cash, PaidCard = card,
                     Total = total, PromoCode = _promoCode, SpendPoints = promo ? _promoPreview!.PointsSpent : 0,
+                    DeliveryPrice = deliveryPrice, Address = addr?.Value, Lat = addr?.Lat, Lng = addr?.Lng,
                 }, order.Number);
 
             if (_activeTable != null)

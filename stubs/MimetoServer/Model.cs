@@ -277,6 +277,8 @@ public class CafeOrderBody
     public double SpendPoints { get; set; }
     public double DeliveryPrice { get; set; }
     public string? Address { get; set; }
+    public double? Lat { get; set; }
+    public double? Lng { get; set; }
 }
 public class PreviewItem { public int ProductId { get; set; } public double Qty { get; set; } = 1; public double? Price { get; set; } }
 public class PreviewBody

@@ -326,6 +326,7 @@ public class Stub
         {
             if (b.IdempotencyKey != null && _done.TryGetValue("order:" + b.IdempotencyKey, out var first)) return Ok(first);
             if (b.Items.Count == 0) return Fail(422, "Пустой заказ");
+            Log("cafe_order", shop, b);
             var lines = b.Items.Select(i => new OrderLine
             {
                 ProductId = i.ProductId ?? 0, Name = i.Name, Qty = i.Qty, Price = i.Price, Modifiers = i.Modifiers,

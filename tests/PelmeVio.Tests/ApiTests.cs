@@ -314,6 +314,10 @@ public class ServiceCallTests : ServerEnv
         Assert.Equal(("Город", 300.0, true), (city.Zone, city.DeliveryPrice, city.BelowMin));
         Assert.False((await Api.DeliveryQuoteAsync(1, 55.8430, 48.5180, 800)).Data!.Available);
         Assert.Equal(new[] { "Казань, ул. Баумана, 10" }, (await Api.AddressSuggestAsync("баум")).Data!.Select(a => a.Value));
+        var order = await Api.CreateCafeOrderAsync(new CafeOrderReq { IdempotencyKey = "d1", DeliveryType = "delivery", DeliveryPrice = 300, Address = "Казань, пр. Победы, 100",
+            Lat = 55.747, Lng = 49.212, Items = { new CafeOrderItemReq { ProductId = 101, Name = "Пельмени", Qty = 3, Price = 350 } } });
+        Assert.Equal(1350, order.Data!.Total);
+        Assert.Contains(Server.Journal, e => e.Kind == "cafe_order" && e.Json.Contains("\"lat\":55.747") && e.Json.Contains("\"lng\":49.212") && e.Json.Contains("\"address\":\""));
     }
 
     [Fact]
