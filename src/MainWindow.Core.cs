@@ -117,11 +117,19 @@ public partial class MainWindow
     }
 
     // ── вход, кассир, права ──
+    /// <summary>
+    /// Уход из окна (закрытие или выход ко входу): активный стол паркуется, это опустошает чек,
+    /// так что вопрос о неоформленном чеке касается только чека без стола.
+    /// </summary>
+    private bool CanLeaveCheck()
+    {
+        if (_activeTable != null && _cart.Count > 0) { try { SaveActiveTable(); } catch { } }
+        return _cart.Count == 0 || MessageBox.Show("Чек не оформлен. Закрыть кассу и потерять текущий чек?", "Выход из кассы", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+    }
+
     private void BackToLogin()
     {
-        // Как при закрытии окна: активный стол паркуется, неоформленный чек — только с согласия.
-        if (_activeTable != null && _cart.Count > 0) SaveActiveTable();
-        if (_cart.Count > 0 && MessageBox.Show("Чек не оформлен. Выйти и потерять текущий чек?", "Выход", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!CanLeaveCheck()) return;
         // Раскладка помнит перенесённые в рельс кнопки этого окна: вернуть их на место до нового окна.
         var layout = PosLayout.Current;
         PosLayout.Select("showcase");

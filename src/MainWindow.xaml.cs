@@ -600,11 +600,7 @@ public partial class MainWindow : Window
         Loaded += async (s, e) => await StartPosServices();
         Closing += (s, e) =>
         {
-            // The active table is parked before the unsaved-check prompt. This empties the cart,
-            // so the prompt only covers a basket with no table.
-            if (_activeTable != null && _cart.Count > 0) { try { SaveActiveTable(); } catch { } }
-            if (_cart.Count > 0 && MessageBox.Show("Чек не оформлен. Закрыть кассу и потерять текущий чек?", "Выход из кассы", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
-            { e.Cancel = true; return; }
+            if (!CanLeaveCheck()) { e.Cancel = true; return; }
             try { _customerWin?.Close(); } catch { }
             ShutdownServices();
             // Flush errors are swallowed so the window can still close.
