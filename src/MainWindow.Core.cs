@@ -15,6 +15,9 @@ public partial class MainWindow
 
     private string? _activeTable;
     private long? _editingIncomingId;
+    /// <summary>Скидка онлайн-заказа, взятого в чек; действует, пока чек привязан к этому заказу.</summary>
+    private (long Id, double Amount)? _incomingDiscount;
+    private double IncomingDiscount => _incomingDiscount is { } d && d.Id == _editingIncomingId ? d.Amount : 0;
     private Shift _shift = new();
     private bool _locked, _flushing, _flushingReturns, _wasOffline, _unauthorizedNotified;
     private string? _lastNetError, _shownStorageError;
@@ -180,10 +183,6 @@ public partial class MainWindow
         _ => false,
     };
 
-    /// <summary>
-    /// Право текущего кассира; администратору можно всё. Без права операцию разрешает PIN сотрудника,
-    /// у которого оно есть, или PIN управляющего. Пока сотрудников нет, ограничений нет.
-    /// </summary>
     /// <summary>Есть сотрудники, а кассир не выбран — спросить, кто за кассой (номер и PIN).</summary>
     private bool EnsureCashier()
     {
@@ -192,6 +191,10 @@ public partial class MainWindow
         return _current != null;
     }
 
+    /// <summary>
+    /// Право текущего кассира; администратору можно всё. Без права операцию разрешает PIN сотрудника,
+    /// у которого оно есть, или PIN управляющего. Пока сотрудников нет, ограничений нет.
+    /// </summary>
     private bool Require(string perm)
     {
         if (!EnsureCashier()) return false;
@@ -310,7 +313,7 @@ public partial class MainWindow
     {
         double sub = _cart.Sum(l => l.LineSum);
         bool promoFresh = _promoPreview != null && _promoSig == PromoSignature() && _cart.Count > 0;
-        double off = promoFresh ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0;
+        double off = (promoFresh ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0) + IncomingDiscount;
         double total = Math.Max(0, sub - off);
         SubtotalText.Text = Fmt.Money(sub);
         DiscountText.Text = off > 0 ? "−" + Fmt.Money(off) : "—";

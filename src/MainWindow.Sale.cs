@@ -279,6 +279,7 @@ public partial class MainWindow
         _cart.Clear();
         UpsellBar.Children.Clear(); ShopUpsellBar.Children.Clear();
         _editingIncomingId = null;
+        _incomingDiscount = null;
         _customerPhone = _customerEmail = _promoCode = null;
         _spendPoints = 0;
         _promoPreview = null;
@@ -327,8 +328,8 @@ public partial class MainWindow
         }
         double sub = Math.Round(_cart.Sum(l => l.LineSum), 2);
         bool promo = _promoPreview != null && _promoSig == PromoSignature();
-        double total = Math.Max(0, Math.Round(sub - (promo ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0), 2));
-        // Скидка акций раскладывается по позициям пропорционально; итог чека — сумма позиций, как её считает ККТ.
+        double total = Math.Max(0, Math.Round(sub - (promo ? _promoPreview!.Discount + _promoPreview.PointsSpent : 0) - IncomingDiscount, 2));
+        // Скидка акций и онлайн-заказа раскладывается по позициям пропорционально; итог чека — сумма позиций, как её считает ККТ.
         double k = sub > 0 ? total / sub : 1;
         var prices = _cart.Select(l => Math.Round(l.UnitPrice * k, 2)).ToList();
         var items = _cart.Select((l, i) => new FiscalPosition(l.Name + (l.HasMods ? " (" + l.ModsLabel + ")" : ""), prices[i], l.Qty, l.Unit, l.IsService, l.MarkingCode)).ToList();
