@@ -207,8 +207,8 @@ public partial class MainWindow
                 QtyFractional = p?.QtyFractional == true, Qty = i.Qty, IsService = p?.IsService == true,
             });
         }
-        if (o.DeliveryPrice > 0) _cart.Add(new CartLine { Key = "delivery", Name = "Доставка", IsService = true, UnitPrice = o.DeliveryPrice, BasePrice = o.DeliveryPrice });
-        if (o.ServiceFee > 0) _cart.Add(new CartLine { Key = "service_fee", Name = "Сервисный сбор", IsService = true, UnitPrice = o.ServiceFee, BasePrice = o.ServiceFee });
+        if (o.DeliveryPrice > 0) _cart.Add(ServiceLine("delivery", "Доставка", o.DeliveryPrice));
+        if (o.ServiceFee > 0) _cart.Add(ServiceLine("service_fee", "Сервисный сбор", o.ServiceFee));
         _editingIncomingId = o.Id;
         _incomingDiscount = o.Discount > 0 ? (o.Id, o.Discount) : null;
         if (o.Type is "dine_in" or "takeaway" or "delivery") { _orderType = o.Type; UpdateOrderTypeButtons(); }

@@ -303,6 +303,10 @@ public partial class MainWindow
         UpdateTotal();
     }
 
+    /// <summary>Услуга в чеке по цене сервера: доставка, сервисный сбор.</summary>
+    private static CartLine ServiceLine(string key, string name, double price) =>
+        new() { Key = key, Name = name, IsService = true, UnitPrice = price, BasePrice = price };
+
     private bool _paying;
 
     private async Task Pay(string method)
@@ -323,7 +327,7 @@ public partial class MainWindow
             if (!q.Data.Available) { MessageBox.Show("Доставка недоступна: " + (q.Data.Reason ?? "адрес вне зоны доставки"), "Доставка"); return; }
             if (q.Data.BelowMin) { MessageBox.Show("Минимальный заказ на доставку в зону «" + q.Data.Zone + "» — " + Fmt.Money(q.Data.MinOrder) + ".", "Доставка"); return; }
             deliveryPrice = q.Data.FreeApplies ? 0 : q.Data.DeliveryPrice;
-            if (deliveryPrice > 0) _cart.Add(new CartLine { Key = "delivery", Name = "Доставка", IsService = true, UnitPrice = deliveryPrice, BasePrice = deliveryPrice });
+            if (deliveryPrice > 0) _cart.Add(ServiceLine("delivery", "Доставка", deliveryPrice));
             UpdateTotal();
         }
         double sub = Math.Round(_cart.Sum(l => l.LineSum), 2);
