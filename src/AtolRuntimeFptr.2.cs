@@ -13,7 +13,7 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
         if (!EnsureLoaded(out error)) return false;
         try
         {
-            Login(cashier);
+            if (!Login(cashier)) { error = (string?)_f.errorDescription(); return false; }
             _f.setParam(C(""), C(""));
             int r = (int)_f.report();
             error = r == 0 ? null : (string?)_f.errorDescription();
@@ -40,7 +40,7 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
         if (!EnsureLoaded(out error)) return false;
         try
         {
-            Login(cashier);
+            if (!Login(cashier)) { error = (string?)_f.errorDescription(); return false; }
             _f.setParam(C(""), sum);
             int r = (int)_f.cashIncome();
             error = r == 0 ? null : (string?)_f.errorDescription();
@@ -54,7 +54,7 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
         if (!EnsureLoaded(out error)) return false;
         try
         {
-            Login(cashier);
+            if (!Login(cashier)) { error = (string?)_f.errorDescription(); return false; }
             _f.setParam(C(""), sum);
             int r = (int)_f.cashOutcome();
             error = r == 0 ? null : (string?)_f.errorDescription();

@@ -21,13 +21,15 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
                 error = (string?)f.errorDescription();
                 return false;
             }
+            bool ready = false;
             for (int i = 0; i < 50; i++)
             {
                 f.getMarkingCodeValidationStatus();
                 if ((bool)f.getParamBool(C("LIBFPTR_PARAM_MARKING_CODE_VALIDATION_READY")))
-                    break;
+                { ready = true; break; }
                 System.Threading.Thread.Sleep(100);
             }
+            if (!ready) { error = "ККТ не завершила проверку кода за 5 с"; return false; }
             bool r = (bool)f.getParamBool(C("LIBFPTR_PARAM_MARKING_CODE_ONLINE_VALIDATION_RESULT"));
             valid = r;
             error = r ? null : "Код не прошёл проверку ОИСМ/ФН";

@@ -13,12 +13,12 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
         if (!EnsureLoaded(out error)) return false;
         try
         {
-            Login(cashier);
+            if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
 
             DateTime dt;
             if (!DateTime.TryParseExact(docDate ?? "", new[] { "dd.MM.yyyy", "yyyy-MM-dd" },
                     CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
-                dt = DateTime.Today;
+            { error = "Дата документа-основания — в формате ДД.ММ.ГГГГ."; return false; }
 
             object nr = null;
             try
@@ -27,12 +27,12 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
                 _f.setParam(1179, docNumber ?? "");
                 if ((int)_f.utilFormTlv() == 0) nr = _f.getParamByteArray(C(""));
             }
-            catch { nr = null; }
+            catch (Exception e) { error = "Не удалось сформировать реквизиты документа-основания: " + e.Message; return false; }
 
-            int taxType = isIncome ? C(PREFIX + "LibFptrTaxType.LIBFPTR_TAX_VAT20")
-                                   : C(PREFIX + "LibFptrTaxType.LIBFPTR_TAX_NO");
-            if (taxType == 0) { error = "Драйвер ККТ не поддерживает чек коррекции (обновите «Драйвер ККТ v10»)."; return false; }
-            _f.setParam(C(""), taxType);
+            int receiptType = isIncome ? C(PREFIX + "LIBFPTR_RT_SELL_CORRECTION")
+                                       : C(PREFIX + "LIBFPTR_RT_BUY_CORRECTION");
+            if (receiptType == 0) { error = "Драйвер ККТ не поддерживает чек коррекции (обновите «Драйвер ККТ v10»)."; return false; }
+            _f.setParam(C(""), receiptType);
 
             if ((int)_f.openReceipt() != 0)
             { error = (string)_f.errorDescription(); return false; }
@@ -53,10 +53,10 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
                 return false;
             }
 
-            _f.setParam(C(PREFIX + "LibFptrParamType.LIBFPTR_PARAM_PAYMENT_TYPE"),
-                        pay == PayKind.Cash ? C(PREFIX + "LibFptrPaymentType.LIBFPTR_PT_CASH")
-                                            : C(PREFIX + "LibFptrPaymentType.LIBFPTR_PT_ELECTRONICALLY"));
-            _f.setParam(C(PREFIX + "LibFptrParamType.LIBFPTR_PARAM_PAYMENT_SUM"), Math.Round(total, 2));
+            _f.setParam(C(PREFIX + "LIBFPTR_PARAM_PAYMENT_TYPE"),
+                        pay == PayKind.Cash ? C(PREFIX + "LIBFPTR_PT_CASH")
+                                            : C(PREFIX + "LIBFPTR_PT_ELECTRONICALLY"));
+            _f.setParam(C(PREFIX + "LIBFPTR_PARAM_PAYMENT_SUM"), Math.Round(total, 2));
             _f.payment();
 
             if ((int)_f.closeReceipt() != 0)

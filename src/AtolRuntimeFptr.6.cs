@@ -7,43 +7,43 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
     public bool PrintSale(IList<FiscalPosition> items, double total, PayKind pay, string cashier, out string error)
     {
         if (!EnsureLoaded(out error)) return false;
-        Login(cashier);
-        return Receipt(items, C("Sell"), () =>
+        if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
+        return Receipt(items, C("LIBFPTR_RT_SELL"), () =>
         {
-            _f!.setParam(C("OPENSHIFT"), pay == PayKind.Cash ? C("cash") : C("card"));
-            _f.setParam(C("SUM"), total);
+            _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), pay == PayKind.Cash ? C("LIBFPTR_PT_CASH") : C("LIBFPTR_PT_ELECTRONICALLY"));
+            _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), total);
             _f.payment();
         }, out error);
     }
     public bool PrintReturn(IList<FiscalPosition> items, double total, PayKind pay, string cashier, out string error)
     {
         if (!EnsureLoaded(out error)) return false;
-        Login(cashier);
-        return Receipt(items, C("Sell_Return"), () =>
+        if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
+        return Receipt(items, C("LIBFPTR_RT_SELL_RETURN"), () =>
         {
-            _f!.setParam(C("OPENSHIFT"), pay == PayKind.Cash ? C("cash") : C("card"));
-            _f.setParam(C("SUM"), total);
+            _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), pay == PayKind.Cash ? C("LIBFPTR_PT_CASH") : C("LIBFPTR_PT_ELECTRONICALLY"));
+            _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), total);
             _f.payment();
         }, out error);
     }
     public bool PrintSaleMixed(IList<FiscalPosition> items, double cashSum, double cardSum, string cashier, out string error)
     {
         if (!EnsureLoaded(out error)) return false;
-        Login(cashier);
-        return Receipt(items, C("Sell"), () =>
+        if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
+        return Receipt(items, C("LIBFPTR_RT_SELL"), () =>
         {
-            if (cashSum > 0) { _f!.setParam(C("OPENSHIFT"), C("cash")); _f.setParam(C("SUM"), cashSum); _f.payment(); }
-            if (cardSum > 0) { _f!.setParam(C("OPENSHIFT"), C("card")); _f.setParam(C("SUM"), cardSum); _f.payment(); }
+            if (cashSum > 0) { _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), C("LIBFPTR_PT_CASH")); _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), cashSum); _f.payment(); }
+            if (cardSum > 0) { _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), C("LIBFPTR_PT_ELECTRONICALLY")); _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), cardSum); _f.payment(); }
         }, out error);
     }
     public bool PrintReturnMixed(IList<FiscalPosition> items, double cashSum, double cardSum, string cashier, out string error)
     {
         if (!EnsureLoaded(out error)) return false;
-        Login(cashier);
-        return Receipt(items, C("Sell_Return"), () =>
+        if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
+        return Receipt(items, C("LIBFPTR_RT_SELL_RETURN"), () =>
         {
-            if (cashSum > 0) { _f!.setParam(C("OPENSHIFT"), C("cash")); _f.setParam(C("SUM"), cashSum); _f.payment(); }
-            if (cardSum > 0) { _f!.setParam(C("OPENSHIFT"), C("card")); _f.setParam(C("SUM"), cardSum); _f.payment(); }
+            if (cashSum > 0) { _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), C("LIBFPTR_PT_CASH")); _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), cashSum); _f.payment(); }
+            if (cardSum > 0) { _f!.setParam(C("LIBFPTR_PARAM_PAYMENT_TYPE"), C("LIBFPTR_PT_ELECTRONICALLY")); _f.setParam(C("LIBFPTR_PARAM_PAYMENT_SUM"), cardSum); _f.payment(); }
         }, out error);
     }
 

@@ -152,7 +152,7 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
         if (!EnsureLoaded(out error)) return false;
         try
         {
-            Login(cashier);
+            if (!Login(cashier)) { error = (string)_f.errorDescription(); return false; }
             var rc = (int)_f.openShift();
             error = rc != 0 ? (string)_f.errorDescription() : null;
             return rc == 0;

@@ -110,7 +110,7 @@ public class CourierCashResult
 public class IncomingItem
 {
     /// <summary>id строки заявки (для правки состава в кафе; null у заказов без class=1)</summary>
-    public long Id { get; set; }
+    public long? Id { get; set; }
     public int ProductId { get; set; }
     public string? Name { get; set; }
     /// <summary>

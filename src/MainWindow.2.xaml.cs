@@ -31,16 +31,16 @@ public partial class MainWindow : Window
         /// <summary>
         /// Writes the unsaved marking fields into App.Data only for the self-test, then restores
         /// the previous values in finally, so a test never persists half-edited settings even when
-        /// it throws.
+        /// it throws. Settings saved while the test runs (markSaved) are kept.
         /// </summary>
         internal async void bix(object s5, RoutedEventArgs e5)
         {
             (string, int?, string, string, string, string, string, string) save = (App.Data.MarkCheckMode, App.Data.MarkCheckTimeoutMs, App.Data.MarkLocalUrl, App.Data.MarkLocalLogin, App.Data.MarkLocalPassword, App.Data.MarkFnNumber, App.Data.MarkApiKey, App.Data.MarkOnlineUrl);
             // The button stays disabled while the test is awaited, so a second click cannot start
             // an overlapping test that would snapshot already-overwritten values.
-            try { ((Control)btnMarkTest).IsEnabled = false; lblMarkTest.Text = "Проверяю…"; ApplyMarkFields(((Selector)cbMark).SelectedIndex, mkCodes, tbMarkTo.Text, tbMarkUrl.Text, tbMarkLogin.Text, tbMarkPass.Password, tbMarkFn.Text, tbMarkKey.Password, tbMarkApi.Text); lblMarkTest.Text = await TrueMark.SelfTestAsync(); }
+            try { markSaved = false; ((Control)btnMarkTest).IsEnabled = false; lblMarkTest.Text = "Проверяю…"; ApplyMarkFields(((Selector)cbMark).SelectedIndex, mkCodes, tbMarkTo.Text, tbMarkUrl.Text, tbMarkLogin.Text, tbMarkPass.Password, tbMarkFn.Text, tbMarkKey.Password, tbMarkApi.Text); lblMarkTest.Text = await TrueMark.SelfTestAsync(); }
             catch (Exception ex) { lblMarkTest.Text = "Ошибка проверки: " + ex.Message; }
-            finally { App.Data.MarkCheckMode = save.Item1; App.Data.MarkCheckTimeoutMs = save.Item2; App.Data.MarkLocalUrl = save.Item3; App.Data.MarkLocalLogin = save.Item4; App.Data.MarkLocalPassword = save.Item5; App.Data.MarkFnNumber = save.Item6; App.Data.MarkApiKey = save.Item7; App.Data.MarkOnlineUrl = save.Item8; ((Control)btnMarkTest).IsEnabled = true; }
+            finally { if (!markSaved) { App.Data.MarkCheckMode = save.Item1; App.Data.MarkCheckTimeoutMs = save.Item2; App.Data.MarkLocalUrl = save.Item3; App.Data.MarkLocalLogin = save.Item4; App.Data.MarkLocalPassword = save.Item5; App.Data.MarkFnNumber = save.Item6; App.Data.MarkApiKey = save.Item7; App.Data.MarkOnlineUrl = save.Item8; } ((Control)btnMarkTest).IsEnabled = true; }
         }
 
         internal void biy(object s4, SelectionChangedEventArgs e4)
@@ -120,6 +120,7 @@ public partial class MainWindow : Window
             App.Data.EgaisKpp = (string.IsNullOrWhiteSpace(tbKpp.Text) ? null : tbKpp.Text.Trim());
             App.Data.EgaisInn = (string.IsNullOrWhiteSpace(tbInn.Text) ? null : tbInn.Text.Trim());
             ApplyMarkFields(((Selector)cbMark).SelectedIndex, mkCodes, tbMarkTo.Text, tbMarkUrl.Text, tbMarkLogin.Text, tbMarkPass.Password, tbMarkFn.Text, tbMarkKey.Password, tbMarkApi.Text);
+            markSaved = true;
             App.Data.MarkBlockOnFail = ((ToggleButton)chkMarkStrict).IsChecked == true;
             // A comma is turned into a dot so "12,5" parses as 12.5 under the invariant culture;
             // on failure TryParse leaves 0, which is saved.

@@ -274,7 +274,7 @@ public partial class MainWindow
         {
             var q = Dialogs.AskNumber(this, "Состав заказа", i.Name + " — количество (0 — убрать):", i.Qty);
             if (q == null) continue;
-            if (Math.Abs(q.Value - i.Qty) > 1e-9) lines.Add(new OrderEditLine { Id = i.Id, Qty = Math.Max(0, q.Value) });
+            if (Math.Abs(q.Value - i.Qty) > 1e-9) lines.Add(new OrderEditLine { Id = i.Id ?? 0, Qty = Math.Max(0, q.Value) });
         }
         if (lines.Count == 0) return;
         var reason = Dialogs.AskText(this, "Состав заказа", "Причина изменения (увидит гость):", "");

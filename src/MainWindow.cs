@@ -286,9 +286,9 @@ public partial class MainWindow : Window
             await FlushCafeOutbox();
             await FlushReturnOutbox();
             await FlushGiftActivations();
-            // The menu is reloaded only once per return from offline, and only after something was
-            // actually sent. _wasOffline is set by SetOnline(false) and cleared here.
-            if (sentAny && _wasOffline)
+            // The menu is reloaded only once per return from offline, and only when the pass ends
+            // online after something was sent. _wasOffline is set by SetOnline(false) and cleared here.
+            if (sentAny && _wasOffline && _online)
             {
                 _wasOffline = false;
                 await LoadMenu();          // вернулись в сеть — обновить остатки

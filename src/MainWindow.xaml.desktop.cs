@@ -36,7 +36,7 @@ public partial class MainWindow
         foreach (var l in labels) box.Items.Add(l);
         // An unknown or empty code falls back to def; if that is also absent, IndexOf gives -1 and
         // the first label is selected.
-        box.SelectedIndex = Math.Max(0, Array.IndexOf(codes, string.IsNullOrEmpty(cur) ? def : cur));
+        box.SelectedIndex = Math.Max(0, Array.IndexOf(codes, string.IsNullOrEmpty(cur) || Array.IndexOf(codes, cur) < 0 ? def : cur));
         return box;
     }
 }

@@ -245,7 +245,7 @@ public partial class MainWindow
         var rows = sold.Select(kv => { bool has = kv.Value[3] > 0.5; double pr = kv.Value[1] - kv.Value[2];
             // Cost, profit and margin show a dash for a product if any of its lines lacked cost,
             // even when others had one.
-            return new ProfitRow { Name = names.TryGetValue(kv.Key, out var n) ? n : "#" + kv.Key, Col1 = kv.Value[0].ToString("0.###"), Col2 = Fmt.Money(kv.Value[1]), CostText = has ? Fmt.Money(kv.Value[2]) : "—", ProfitText = has ? Fmt.Money(pr) : "—", MarginText = has && kv.Value[1] > 0 ? Math.Round(pr / kv.Value[1] * 100, 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "%" : "—", Good = has && pr >= 0 }; }).OrderByDescending(x => x.Name).ToList();
+            return new ProfitRow { Name = names.TryGetValue(kv.Key, out var n) ? n : "#" + kv.Key, Col1 = kv.Value[0].ToString("0.###"), Col2 = Fmt.Money(kv.Value[1]), CostText = has ? Fmt.Money(kv.Value[2]) : "—", ProfitText = has ? Fmt.Money(pr) : "—", MarginText = has && kv.Value[1] > 0 ? Math.Round(pr / kv.Value[1] * 100, 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "%" : "—", Good = has && pr >= 0 }; }).OrderBy(x => x.Name).ToList();
         BuildProfitColumns(profitGrid, true);
         profitGrid.ItemsSource = rows;
         bShift.Background = Hex("#f06a1f"); bCatalog.Background = Hex("#1e222b");

@@ -26,6 +26,7 @@ namespace PelmeVio
         private readonly List<OrderChatMsg> _all = new List<OrderChatMsg>();
         private long _lastMsgId = 0;
         private bool _loading = false;
+        private bool _closed = false;
 
         private static Brush B(string h) => Theme.Hex(h);
 
@@ -100,10 +101,10 @@ namespace PelmeVio
             // request is pending.
             _timer.Tick += async (s, e) => await Load();
             // The timer starts only after the first load finishes, so the first poll cannot race
-            // it.
-            Loaded += async (s, e) => { _input.Focus(); await Load(); _timer.Start(); };
+            // it, and not at all when the window was closed while that load was pending.
+            Loaded += async (s, e) => { _input.Focus(); await Load(); if (!_closed) _timer.Start(); };
             // Stop polling once the window closes so ticks no longer update a window that is gone.
-            Closed += (s, e) => _timer.Stop();
+            Closed += (s, e) => { _closed = true; _timer.Stop(); };
         }
 
         private async void Send()

@@ -103,7 +103,7 @@ namespace PelmeVio
         {
             // If the print server cannot be queried, an empty list is returned instead of an
             // exception.
-            try { return new LocalPrintServer().GetPrintQueues().Select(q => q.Name).ToList(); }
+            try { using var server = new LocalPrintServer(); using var queues = server.GetPrintQueues(); return queues.Select(q => { using (q) return q.Name; }).ToList(); }
             catch { return new List<string>(); }
         }
     }
