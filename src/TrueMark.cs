@@ -19,7 +19,7 @@ namespace PelmeVio;
 /// </summary>
 public static class TrueMark
 {
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
     static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
 
     // ---- публичные CDN «Честного ЗНАКа» для ОНЛАЙН-проверки --------------------------------------

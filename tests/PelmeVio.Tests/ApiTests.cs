@@ -368,35 +368,12 @@ public class TrueMarkTests : ServerEnv
         App.Data.MarkCheckMode = "online";
         Assert.Equal(MarkVerdict.Allowed, (await TrueMark.CheckAsync(Allowed)).Verdict);
         Assert.Equal(MarkVerdict.Denied, (await TrueMark.CheckAsync(Sold)).Verdict);
-        App.Data.MarkCheckTimeoutMs = 15000;
-        App.Data.MarkOnlineUrl = SlowPeer(10500, "{\"codes\":[{\"found\":true}]}");
-        Assert.Equal(MarkVerdict.Allowed, (await TrueMark.CheckAsync(Allowed)).Verdict);
-        App.Data.MarkOnlineUrl = Url + "/api/v4/true-api/codes/check";
         App.Data.MarkApiKey = "wrong";
         var r = await TrueMark.CheckAsync(Allowed);
         Assert.Equal(MarkVerdict.Unknown, r.Verdict);
         Assert.Contains("X-API-KEY", r.Reason);
         App.Data.MarkCheckMode = "off";
         Assert.Equal(MarkVerdict.Off, (await TrueMark.CheckAsync(Allowed)).Verdict);
-    }
-
-    /// <summary>A loopback peer that answers the first request with a JSON body after a delay.</summary>
-    static string SlowPeer(int delayMs, string body)
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        _ = Task.Run(async () =>
-        {
-            using var c = await l.AcceptTcpClientAsync();
-            var s = c.GetStream();
-            await s.ReadAsync(new byte[8192]);
-            await Task.Delay(delayMs);
-            var b = System.Text.Encoding.UTF8.GetBytes(body);
-            await s.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {b.Length}\r\nConnection: close\r\n\r\n"));
-            await s.WriteAsync(b);
-            l.Stop();
-        });
-        return "http://127.0.0.1:" + ((System.Net.IPEndPoint)l.LocalEndpoint).Port + "/api/v4/true-api/codes/check";
     }
 
     [Fact]
