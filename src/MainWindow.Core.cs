@@ -75,8 +75,8 @@ public partial class MainWindow
     {
         if (_locked) return;
         _locked = true;
-        var c = new ik { bjd = this };
-        c.cashier = App.Data.Cashiers.FirstOrDefault(c.bje);
+        var c = new LockScreenState { owner = this };
+        c.cashier = App.Data.Cashiers.FirstOrDefault(c.IsCurrentCashier);
         c.cashierHasPin = !string.IsNullOrEmpty(c.cashier?.Pin);
         c.anyPin = c.cashierHasPin || !string.IsNullOrEmpty(App.Data.ManagerPin);
         c.win = new Window
@@ -90,10 +90,10 @@ public partial class MainWindow
         c.msg = new TextBlock { Foreground = Hex("#e5484d"), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 0) };
         var ok = InvBtn("Разблокировать", true);
         ok.Margin = new Thickness(0, 14, 0, 0); ok.HorizontalAlignment = HorizontalAlignment.Center;
-        ok.Click += c.bjh;
-        c.pb.KeyDown += c.bji;
-        c.win.Closing += c.bjj;
-        c.win.Loaded += c.bjk;
+        ok.Click += c.Unlock_Click;
+        c.pb.KeyDown += c.Pin_KeyDown;
+        c.win.Closing += c.Window_Closing;
+        c.win.Loaded += c.Window_Loaded;
         var sp = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         sp.Children.Add(new TextBlock { Text = "🔒 Касса заблокирована", FontSize = 28, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
         sp.Children.Add(new TextBlock { Text = "Кассир: " + _cashier + (c.anyPin ? " · введите PIN" : ""), Foreground = Theme.Dim, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 16) });
@@ -283,8 +283,8 @@ public partial class MainWindow
 
     private void RenderProducts()
     {
-        var flt = new im { f = ActiveSearch.Text.Trim().ToLower() };
-        var items = _all.Where(p => _catId == null || p.CategoryId == _catId).Where(flt.bjt).ToList();
+        var flt = new NameFilter { text = ActiveSearch.Text.Trim().ToLower() };
+        var items = _all.Where(p => _catId == null || p.CategoryId == _catId).Where(flt.Matches).ToList();
         var tpl = (DataTemplate)FindResource(App.Data.ProductView == "list" ? "RowTemplate" : "TileTemplate");
         foreach (var ic in new[] { ProductsList, ShopProducts })
         {

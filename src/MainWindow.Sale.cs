@@ -46,8 +46,8 @@ public partial class MainWindow
             OnScannedCode(text);
             return;
         }
-        var flt = new im { f = text.ToLower() };
-        var found = _all.Where(flt.bjt).ToList();
+        var flt = new NameFilter { text = text.ToLower() };
+        var found = _all.Where(flt.Matches).ToList();
         if (found.Count == 1) { box.Clear(); _ = AddProduct(found[0]); }
     }
 

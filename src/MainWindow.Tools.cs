@@ -127,25 +127,25 @@ public partial class MainWindow
     /// <summary>Окно выбора товара: поиск, Enter или двойной щелчок; null — отмена.</summary>
     private Product? PickProduct(Window owner, string title = "Выбор товара")
     {
-        var c = new il { bjl = this };
+        var c = new ProductPickerState { owner = this };
         c.win = new Window { Title = title, Owner = owner, Width = 520, Height = 600, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Hex("#171a21") };
         c.search = new TextBox { FontSize = 15, Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 0, 0, 10), Background = Hex("#1e222b"), Foreground = Theme.Ink, BorderBrush = Hex("#2a2f3a") };
         c.list = new ListBox { Background = Hex("#1e222b"), Foreground = Theme.Ink, BorderBrush = Hex("#2a2f3a"), FontSize = 14 };
-        c.search.TextChanged += (_, _) => c.bjm();
-        c.search.KeyDown += c.bjp;
-        c.list.MouseDoubleClick += c.bjo;
-        c.win.Loaded += c.bjs;
+        c.search.TextChanged += (_, _) => c.Refresh();
+        c.search.KeyDown += c.Search_KeyDown;
+        c.list.MouseDoubleClick += c.List_DoubleClick;
+        c.win.Loaded += c.Window_Loaded;
         var ok = InvBtn("Выбрать", true);
-        ok.Click += c.bjr;
+        ok.Click += c.Ok_Click;
         var cancel = InvBtn("Отмена", false);
-        cancel.Click += c.bjq;
+        cancel.Click += c.Cancel_Click;
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
         bar.Children.Add(ok); bar.Children.Add(cancel);
         var root = new DockPanel { Margin = new Thickness(14) };
         DockPanel.SetDock(c.search, Dock.Top); DockPanel.SetDock(bar, Dock.Bottom);
         root.Children.Add(c.search); root.Children.Add(bar); root.Children.Add(c.list);
         c.win.Content = root;
-        c.bjm();
+        c.Refresh();
         c.win.ShowDialog();
         return c.result;
     }
@@ -153,12 +153,12 @@ public partial class MainWindow
     // ── брони ──
     private void Reservations_Click(object sender, RoutedEventArgs e)
     {
-        var c = new iv { bkd = this };
+        var c = new ReservationsState { owner = this };
         c.win = new Window { Title = "Брони столов", Owner = this, Width = 720, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Hex("#171a21") };
         c.list = new ListBox { Background = Hex("#1e222b"), Foreground = Theme.Ink, BorderBrush = Hex("#2a2f3a"), FontSize = 14 };
         var bar = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         foreach (var (text, handler, primary) in new (string, RoutedEventHandler, bool)[]
-            { ("Новая бронь", c.bkf, true), ("Гости пришли", c.bkg, false), ("Отменить бронь", c.bkh, false), ("Закрыть", c.bki, false) })
+            { ("Новая бронь", c.Add_Click, true), ("Гости пришли", c.Seat_Click, false), ("Отменить бронь", c.Cancel_Click, false), ("Закрыть", c.Close_Click, false) })
         {
             var b = InvBtn(text, primary);
             b.Click += handler;
@@ -168,7 +168,7 @@ public partial class MainWindow
         DockPanel.SetDock(bar, Dock.Bottom);
         root.Children.Add(bar); root.Children.Add(c.list);
         c.win.Content = root;
-        c.win.Loaded += async (_, _) => await c.bke();
+        c.win.Loaded += async (_, _) => await c.Reload();
         c.win.ShowDialog();
     }
 

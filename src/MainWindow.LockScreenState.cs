@@ -1,32 +1,15 @@
-using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.IO.Compression;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Printing;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
-using System.Windows.Interop;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 
 namespace PelmeVio;
 
 public partial class MainWindow : Window
 {
-    private sealed class ik
+    private sealed class LockScreenState
     {
-        public MainWindow bjd;
+        public MainWindow owner;
 
         public bool anyPin;
 
@@ -40,23 +23,19 @@ public partial class MainWindow : Window
 
         public TextBlock msg;
 
-        public ik()
-        {
-        }
-
         /// <summary>
         /// Matches the current cashier by name.
         /// </summary>
-        internal bool bje(Cashier c)
+        internal bool IsCurrentCashier(Cashier c)
         {
-            return c.Name == bjd._cashier;
+            return c.Name == owner._cashier;
         }
 
         /// <summary>
         /// With no PIN configured anywhere the lock opens on any input. Otherwise the cashier PIN
         /// or the manager PIN unlocks it.
         /// </summary>
-        internal bool bjf(string entered)
+        internal bool PinAccepted(string entered)
         {
             if (!anyPin)
             {
@@ -74,13 +53,13 @@ public partial class MainWindow : Window
             return false;
         }
 
-        internal void bjg()
+        internal void TryUnlock()
         {
-            if (bjf(pb.Password))
+            if (PinAccepted(pb.Password))
             {
                 // _locked is cleared before Close, because the Closing handler cancels the close
                 // while it is still set.
-                bjd._locked = false;
+                owner._locked = false;
                 win.Close();
             }
             else
@@ -91,16 +70,16 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void bjh(object s, RoutedEventArgs e)
+        internal void Unlock_Click(object s, RoutedEventArgs e)
         {
-            bjg();
+            TryUnlock();
         }
 
-        internal void bji(object s, KeyEventArgs e)
+        internal void Pin_KeyDown(object s, KeyEventArgs e)
         {
             if (e.Key == Key.Return)
             {
-                bjg();
+                TryUnlock();
             }
         }
 
@@ -108,15 +87,15 @@ public partial class MainWindow : Window
         /// Blocks closing the lock window (for example with Alt+F4) until a correct PIN clears
         /// _locked.
         /// </summary>
-        internal void bjj(object s, CancelEventArgs e)
+        internal void Window_Closing(object s, CancelEventArgs e)
         {
-            if (bjd._locked)
+            if (owner._locked)
             {
                 e.Cancel = true;
             }
         }
 
-        internal void bjk(object s, RoutedEventArgs e)
+        internal void Window_Loaded(object s, RoutedEventArgs e)
         {
             pb.Focus();
         }
