@@ -11,6 +11,9 @@ public partial class MainWindow : Window
     private sealed class PriceListState
     {
         public TextBox search;
+        /// <summary>
+        /// Holds the products in the same order as the list rows.
+        /// </summary>
         public List<Product> ord;
         public MainWindow owner;
         public ListBox list;
