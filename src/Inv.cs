@@ -17,7 +17,7 @@ namespace PelmeVio
             d.StockRows ??= new List<StockRecord>();
             d.StockDocs ??= new List<StockDoc>();
             d.Barcodes ??= new Dictionary<string, int>();
-            if (d.Warehouses.Count == 0) d.Warehouses.Add(new Warehouse { Id = 1, Name = "Основной склад" });
+            if (d.Warehouses.Count == 0) d.Warehouses.Add(new Warehouse { Id = DefaultWhId, Name = "Основной склад" });
             // One-time move of the old single-warehouse Stock dictionary into default-warehouse
             // rows. Existing non-zero rows are not overwritten, and the flag stops it from running
             // again.
@@ -34,9 +34,9 @@ namespace PelmeVio
         public const int DefaultWhId = 1;
 
         /// <summary>
-        /// Falls back to id 1 when there are no warehouses, the same value as DefaultWhId.
+        /// Falls back to DefaultWhId when there are no warehouses.
         /// </summary>
-        public static int FirstWhId => App.Data.Warehouses.Count > 0 ? App.Data.Warehouses[0].Id : 1;
+        public static int FirstWhId => App.Data.Warehouses.Count > 0 ? App.Data.Warehouses[0].Id : DefaultWhId;
         /// <summary>
         /// New ids are max+1, so ids of deleted warehouses are not reused unless that warehouse had
         /// the highest id.

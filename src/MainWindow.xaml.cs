@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                     p.Id.ToString(), Csv(p.Name ?? ""), Csv(CatName(p.CategoryId)), Csv(BarcodeOf(p.Id)),
                     Pricing.Base(p).ToString("0.##", CultureInfo.InvariantCulture),
                     Pricing.Eff(p).ToString("0.##", CultureInfo.InvariantCulture),
-                    Inv.Get(1, p.Id).ToString("0.###", CultureInfo.InvariantCulture)
+                    Inv.Get(Inv.DefaultWhId, p.Id).ToString("0.###", CultureInfo.InvariantCulture)
                 }));
             // UTF8Encoding(true) writes a byte-order mark. Spreadsheet programs use it to read the
             // Cyrillic names correctly.
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 // both give 1.5. An unparsable cell leaves the stock unchanged.
                 if (iStock >= 0 && iStock < row.Count &&
                     double.TryParse(row[iStock].Trim().Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double stock))
-                { Inv.Set(1, pid, stock); stocked++; }
+                { Inv.Set(Inv.DefaultWhId, pid, stock); stocked++; }
 
                 // Zero, negative or unparsable prices are ignored rather than clearing the
                 // override.
