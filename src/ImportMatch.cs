@@ -21,7 +21,7 @@ public static class ImportMatch
     /// <summary>Строка с выбранным товаром; включена в приход, только когда товар есть и количество больше нуля.</summary>
     public static ImportRow Row(ImportLine line, Product? p, string how) => new()
     {
-        P = p, Include = p != null && line.Qty > 0, Qty = line.Qty, Price = line.Price, StatusText = how, FileName = line.Name,
+        Product = p, Include = p != null && line.Qty > 0, Qty = line.Qty, Price = line.Price, StatusText = how, FileName = line.Name,
         MatchName = p?.Name ?? "—", QtyText = line.Qty.ToString("0.###"), PriceText = Fmt.Money(line.Price),
     };
 
@@ -29,10 +29,10 @@ public static class ImportMatch
     public static StockDoc ToReceipt(IEnumerable<ImportRow> rows, int whId, string note)
     {
         var doc = new StockDoc { Type = "in", WhTo = whId, Note = note };
-        foreach (var r in rows.Where(r => r.Include && r.P != null && r.Qty > 0))
+        foreach (var r in rows.Where(r => r.Include && r.Product != null && r.Qty > 0))
         {
-            doc.Lines.Add(new StockDocLine { ProductId = r.P!.Id, Name = r.P.Name ?? "", Qty = r.Qty, Price = r.Price, Old = Inv.Get(whId, r.P.Id) });
-            if (r.Price > 0) App.Data.ProductCost[r.P.Id] = r.Price;
+            doc.Lines.Add(new StockDocLine { ProductId = r.Product!.Id, Name = r.Product.Name ?? "", Qty = r.Qty, Price = r.Price, Old = Inv.Get(whId, r.Product.Id) });
+            if (r.Price > 0) App.Data.ProductCost[r.Product.Id] = r.Price;
         }
         return doc;
     }

@@ -172,7 +172,7 @@ public partial class MainWindow
     // ── журнал смены и возвраты ──
     private static JournalRow ToRow(ShiftOrder o) => new()
     {
-        O = o, Returned = o.Returned, Num = o.Number.ToString(), Time = o.At.ToString("HH:mm"), Sum = Fmt.Money(o.Total),
+        Order = o, Returned = o.Returned, Num = o.Number.ToString(), Time = o.At.ToString("HH:mm"), Sum = Fmt.Money(o.Total),
         Pay = o.Payment switch { "card" => "карта", "mixed" => "смешанная", _ => "наличные" }, Cashier = o.CashierName,
         Status = o.Returned ? "возвращён" : o.ReturnedAmount > 0 ? "частичный возврат " + Fmt.Money(o.ReturnedAmount) : "",
     };
@@ -189,8 +189,8 @@ public partial class MainWindow
         var whole = InvBtn("Вернуть чек", false);
         var lines = InvBtn("Вернуть позиции", false);
         var close = InvBtn("Закрыть", true);
-        whole.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.O!, true); Reload(); } };
-        lines.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.O!, false); Reload(); } };
+        whole.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.Order!, true); Reload(); } };
+        lines.Click += async (_, _) => { if (grid.SelectedItem is JournalRow r) { await ReturnCheck(win, r.Order!, false); Reload(); } };
         close.Click += (_, _) => win.Close();
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         bar.Children.Add(whole); bar.Children.Add(lines); bar.Children.Add(close);

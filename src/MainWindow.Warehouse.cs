@@ -129,7 +129,7 @@ public partial class MainWindow
     {
         var rows = Goods.OrderBy(p => p.Name).Select(p => new CountRow
         {
-            P = p, Name = p.Name ?? "", Article = p.Article ?? "", Barcode = BarcodeOf(p.Id), Unit = p.Unit ?? "", Book = Inv.Get(whId, p.Id), Price = Pricing.Eff(p),
+            Product = p, Name = p.Name ?? "", Article = p.Article ?? "", Barcode = BarcodeOf(p.Id), Unit = p.Unit ?? "", Book = Inv.Get(whId, p.Id), Price = Pricing.Eff(p),
         }).ToList();
         var win = new Window { Title = "Инвентаризация — " + Inv.WhName(whId), Owner = owner, Width = 900, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Hex("#171a21"), Foreground = Theme.Ink };
         var grid = new DataGrid { AutoGenerateColumns = false, ItemsSource = rows, CanUserAddRows = false, HeadersVisibility = DataGridHeadersVisibility.Column };
@@ -146,7 +146,7 @@ public partial class MainWindow
             var code = scan.Text.Trim();
             scan.Clear();
             var id = Inv.ResolveBarcode(code);
-            var row = rows.FirstOrDefault(r => r.P?.Id == id);
+            var row = rows.FirstOrDefault(r => r.Product?.Id == id);
             if (row == null) { PosToast.Warn(win, "Штрихкод не найден", code); return; }
             row.Fact = (row.Fact ?? 0) + 1;
             grid.ScrollIntoView(row);
@@ -162,7 +162,7 @@ public partial class MainWindow
             PostStockDoc(new StockDoc
             {
                 Type = "inv", WhFrom = whId, WhTo = whId, Note = "Инвентаризация",
-                Lines = counted.Select(r => new StockDocLine { ProductId = r.P!.Id, Name = r.Name, Qty = r.Fact!.Value, Old = r.Book, Price = r.Price }).ToList(),
+                Lines = counted.Select(r => new StockDocLine { ProductId = r.Product!.Id, Name = r.Name, Qty = r.Fact!.Value, Old = r.Book, Price = r.Price }).ToList(),
             });
             win.DialogResult = true;
         };

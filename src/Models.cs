@@ -15,7 +15,7 @@ namespace PelmeVio
     /// </summary>
     public sealed class JournalRow
     {
-        public ShiftOrder? O { get; set; }
+        public ShiftOrder? Order { get; set; }
         public bool Returned { get; set; }
         public string Num { get; set; } = "";
         public string Time { get; set; } = "";
@@ -32,7 +32,7 @@ namespace PelmeVio
     public sealed class ImportRow
     {
         public bool Include { get; set; }
-        public Product? P { get; set; }
+        public Product? Product { get; set; }
         public double Qty { get; set; }
         public double Price { get; set; }
         public string StatusText { get; set; } = "";
@@ -50,7 +50,7 @@ namespace PelmeVio
     {
         double? _fact;
 
-        public Product? P { get; set; }
+        public Product? Product { get; set; }
         public string Name { get; set; } = "";
         public string Article { get; set; } = "";
         public string Barcode { get; set; } = "";

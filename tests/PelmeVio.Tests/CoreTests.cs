@@ -334,7 +334,7 @@ public class ImportMatchTests : TestEnv
             new ImportLine { Name = "Соус", Barcode = "4699", Qty = 0, Price = 10 },
             new ImportLine { Name = "Неизвестный", Qty = 4, Price = 1 },
         }.Select(l => ImportMatch.Match(l, goods)).ToList();
-        Assert.Equal(new int?[] { 1, 2, 3, 3, null }, rows.Select(r => r.P?.Id));
+        Assert.Equal(new int?[] { 1, 2, 3, 3, null }, rows.Select(r => r.Product?.Id));
         Assert.Equal(new[] { "по штрихкоду", "по артикулу", "по названию", "по штрихкоду", "не найден" }, rows.Select(r => r.StatusText));
         Assert.Equal(new[] { true, true, true, false, false }, rows.Select(r => r.Include));
 
