@@ -1,7 +1,5 @@
 using System;
-using Globalization = System.Globalization;
-using DateTimeStyles = System.Globalization.DateTimeStyles;
-using CultureInfo = System.Globalization.CultureInfo;
+using System.Globalization;
 
 namespace PelmeVio;
 

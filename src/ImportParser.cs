@@ -172,13 +172,13 @@ namespace PelmeVio
                                        .OrderBy(e => e.FullName).FirstOrDefault();
             if (sheet == null) return list;
             using var stream = sheet.Open();
-            var doc2 = XDocument.Load(stream);
-            var ns2 = doc2.Root.GetDefaultNamespace();
+            var sheetDoc = XDocument.Load(stream);
+            var sheetNs = sheetDoc.Root.GetDefaultNamespace();
             var rows = new List<Dictionary<int, string>>();
-            foreach (var row in doc2.Descendants(ns2 + "row"))
+            foreach (var row in sheetDoc.Descendants(sheetNs + "row"))
             {
                 var d = new Dictionary<int, string>();
-                foreach (var cel in row.Elements(ns2 + "c"))
+                foreach (var cel in row.Elements(sheetNs + "c"))
                 {
                     string r = (string)cel.Attribute("r") ?? "";
                     int col = ColIndex(r);
@@ -189,10 +189,10 @@ namespace PelmeVio
                     {
                         // An out-of-range or unparsable shared string index gives an empty value
                         // instead of throwing.
-                        int idx; val = int.TryParse(cel.Element(ns2 + "v")?.Value, out idx) && idx >= 0 && idx < shared.Count ? shared[idx] : "";
+                        int idx; val = int.TryParse(cel.Element(sheetNs + "v")?.Value, out idx) && idx >= 0 && idx < shared.Count ? shared[idx] : "";
                     }
-                    else if (t == "inlineStr") val = string.Concat(cel.Descendants(ns2 + "t").Select(e => e.Value));
-                    else val = cel.Element(ns2 + "v")?.Value ?? "";
+                    else if (t == "inlineStr") val = string.Concat(cel.Descendants(sheetNs + "t").Select(e => e.Value));
+                    else val = cel.Element(sheetNs + "v")?.Value ?? "";
                     d[col] = val;
                 }
                 // Rows are kept as sparse column→value maps. Rows with no cells are dropped, so

@@ -20,7 +20,7 @@ namespace PelmeVio;
 public static class TrueMark
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
-    static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+    static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
 
     // ---- публичные CDN «Честного ЗНАКа» для ОНЛАЙН-проверки --------------------------------------
 
@@ -90,7 +90,7 @@ public static class TrueMark
             if (!string.IsNullOrWhiteSpace(key)) req.Headers.TryAddWithoutValidation("X-API-KEY", key);
             using var resp = await Http.SendAsync(req, cts.Token);
             if (!resp.IsSuccessStatusCode) return;
-            var info = JsonSerializer.Deserialize<CdnInfo>(await resp.Content.ReadAsStringAsync(cts.Token), J);
+            var info = JsonSerializer.Deserialize<CdnInfo>(await resp.Content.ReadAsStringAsync(cts.Token), Json);
             var hosts = new List<string>();
             foreach (var h in info?.Hosts ?? new List<CdnHost>())
             {
@@ -158,7 +158,7 @@ public static class TrueMark
             using var cts = new CancellationTokenSource(timeoutMs);
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             req.Headers.TryAddWithoutValidation("X-API-KEY", key);
-            req.Content = new StringContent(JsonSerializer.Serialize(new { codes = new[] { code } }, J), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(JsonSerializer.Serialize(new { codes = new[] { code } }, Json), Encoding.UTF8, "application/json");
             using var resp = await Http.SendAsync(req, cts.Token);
             var body = await resp.Content.ReadAsStringAsync(cts.Token);
             if (!resp.IsSuccessStatusCode)
@@ -199,7 +199,7 @@ public static class TrueMark
     static MarkCheckResult Judge(string body, string src)
     {
         CheckAnswer? ans;
-        try { ans = JsonSerializer.Deserialize<CheckAnswer>(body, J); }
+        try { ans = JsonSerializer.Deserialize<CheckAnswer>(body, Json); }
         catch { return MarkCheckResult.Dunno("Ответ проверки неразборчив"); }
 
         var c = ans?.Codes is { Count: > 0 } ? ans.Codes[0] : null;
@@ -230,7 +230,7 @@ public static class TrueMark
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", token);
             if (!string.IsNullOrWhiteSpace(App.Data.MarkFnNumber))
                 req.Headers.TryAddWithoutValidation("X-ClientId", App.Data.MarkFnNumber);
-            req.Content = new StringContent(JsonSerializer.Serialize(new { codes = new[] { code } }, J), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(JsonSerializer.Serialize(new { codes = new[] { code } }, Json), Encoding.UTF8, "application/json");
             using var resp = await Http.SendAsync(req, cts.Token);
             var body = await resp.Content.ReadAsStringAsync(cts.Token);
             if (!resp.IsSuccessStatusCode)
