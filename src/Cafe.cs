@@ -210,7 +210,7 @@ public class CartLine : INotifyPropertyChanged
     void OnChanged(string n) => PropertyChanged?.Invoke(this, new(n));
 }
 
-/// <summary>Смена кассира и состояние кассы, синхронят все устройства на кассе (кассир-ДОМА, #261) — DONE.json yrtdlg</summary>
+/// <summary>Смена кассира и состояние кассы, синхронят все устройства на кассе (кассир-ДОМА, #261)</summary>
 public class Shift
 {
     public bool Open { get; set; }
@@ -251,7 +251,7 @@ public class ShiftOrder
     public double RefundCard { get; set; }
     public double RefundGift { get; set; }
     public long? ServerOrderId { get; set; }  // заявка в /api/pos (возврат/выдача → PATCH #261/#1462)
-    // #1471 P2: ключ, ПО КОТОРОМУ сервер свяжет заявку с этим же чеком (KeyValue #3486)
+    // ключ, ПО КОТОРОМУ сервер свяжет заявку с этим же чеком (KeyValue #3486)
     public string? ServerOrderKey { get; set; }
     /// <summary>
     /// Defaults to "cash" when the value is not set or not present in stored data.
