@@ -42,7 +42,7 @@ public partial class AtolRuntimeFptr : IFiscalDevice, IFiscalCorrection
                     return false;
                 }
             }
-            if (System.Linq.Enumerable.Any(items, x => !string.IsNullOrEmpty(x.MarkingCode)))
+            if (items.Any(x => !string.IsNullOrEmpty(x.MarkingCode)))
             {
                 try { _f.acceptMarkingCode(); } catch { }
             }

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal async void MarkTest_Click(object s, RoutedEventArgs e)
         {
-            (string, int?, string, string, string, string, string, string) save = (App.Data.MarkCheckMode, App.Data.MarkCheckTimeoutMs, App.Data.MarkLocalUrl, App.Data.MarkLocalLogin, App.Data.MarkLocalPassword, App.Data.MarkFnNumber, App.Data.MarkApiKey, App.Data.MarkOnlineUrl);
+            var save = (App.Data.MarkCheckMode, App.Data.MarkCheckTimeoutMs, App.Data.MarkLocalUrl, App.Data.MarkLocalLogin, App.Data.MarkLocalPassword, App.Data.MarkFnNumber, App.Data.MarkApiKey, App.Data.MarkOnlineUrl);
             // The button stays disabled while the test is awaited, so a second click cannot start
             // an overlapping test that would snapshot already-overwritten values.
             try { markSaved = false; btnMarkTest.IsEnabled = false; lblMarkTest.Text = "Проверяю…"; ApplyMarkFields(cbMark.SelectedIndex, mkCodes, tbMarkTo.Text, tbMarkUrl.Text, tbMarkLogin.Text, tbMarkPass.Password, tbMarkFn.Text, tbMarkKey.Password, tbMarkApi.Text); lblMarkTest.Text = await TrueMark.SelfTestAsync(); }
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         internal void Save_Click(object s, RoutedEventArgs e)
         {
             // Any state other than the COM radio being checked, including null, saves "usb".
-            App.Data.AtolConn = (rbCom.IsChecked == true) ? "com" : "usb";
+            App.Data.AtolConn = rbCom.IsChecked == true ? "com" : "usb";
             App.Data.AtolComPort = tbCom.Text.Trim();
             // An empty SNO selection defaults to index 1, not 0 like the other combo boxes.
             App.Data.SnoType = snoCodes[cbSno.SelectedIndex < 0 ? 1 : cbSno.SelectedIndex];
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
                 // the stored hash a second time.
                 App.Data.ManagerPin = PinSecurity.IsHashed(mgrPin) ? mgrPin : PinSecurity.Hash(mgrPin);
             }
-            App.Data.SberMode = (rbInt.IsChecked == true) ? "integrated" : "standalone";
+            App.Data.SberMode = rbInt.IsChecked == true ? "integrated" : "standalone";
             App.Data.SberExe = string.IsNullOrWhiteSpace(tbExe.Text) ? null : tbExe.Text.Trim();
             App.Data.SberWorkDir = string.IsNullOrWhiteSpace(tbDir.Text) ? null : tbDir.Text.Trim();
             App.Data.FiscalDriver = fdrvCodes[cbFiscal.SelectedIndex < 0 ? 0 : cbFiscal.SelectedIndex];
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             App.Data.OwnerEmail = string.IsNullOrWhiteSpace(tbOwner.Text) ? null : tbOwner.Text.Trim();
             App.Data.ScalePort = string.IsNullOrWhiteSpace(tbScale.Text) ? null : tbScale.Text.Trim();
             // Index 0 of the printer list is the "none" entry, so it and -1 store null.
-            App.Data.PrinterName = (cbPrn.SelectedIndex <= 0) ? null : printers[cbPrn.SelectedIndex];
+            App.Data.PrinterName = cbPrn.SelectedIndex <= 0 ? null : printers[cbPrn.SelectedIndex];
             App.Data.Configured = true;
             App.Data.SoundEnabled = cbSound.IsChecked == true;
             App.Data.OrdersPath = string.IsNullOrWhiteSpace(tbOrders.Text) ? null : tbOrders.Text.Trim();
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             // A baud entry that is not a number, such as an auto choice, stores null.
             App.Data.ScaleBaud = int.TryParse(scaleBaudCodes[Math.Max(0, cbScaleBaud.SelectedIndex)], out int serialValue) ? serialValue : null;
             string parity = scaleParCodes[Math.Max(0, cbScalePar.SelectedIndex)];
-            App.Data.ScaleParity = (parity != "auto") ? parity : null;
+            App.Data.ScaleParity = parity != "auto" ? parity : null;
             App.Data.ScaleDataBits = int.TryParse(scaleBitsCodes[Math.Max(0, cbScaleBits.SelectedIndex)], out serialValue) ? serialValue : null;
             App.Data.ScalePluField = string.IsNullOrWhiteSpace(tbPlu.Text) ? null : tbPlu.Text.Trim();
             App.Data.ScannerType = scanCodes[Math.Max(0, cbScanner.SelectedIndex)];
