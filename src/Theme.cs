@@ -89,11 +89,9 @@ public static class Theme
     }
 
     // -- skin translation -----------------------------------------------------------------------
-    private static System.Collections.Generic.Dictionary<string, string> _map =
-        new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private static Dictionary<string, string> _map = new(StringComparer.OrdinalIgnoreCase);
 
-    private static readonly System.Collections.Generic.Dictionary<string, Brush> _cache =
-        new System.Collections.Generic.Dictionary<string, Brush>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, Brush> _cache = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Gives the scheme colour as a Color for code that needs a Color instead of a Brush.
